@@ -6,7 +6,7 @@ using System.Xml.XPath;
 using NAnt.Core;
 using NAnt.Core.Logging;
 using NAnt.Core.Attributes;
-using EA.PackageSystem.PackageCore;
+using DRASANEX.PackageSystem.PackageCore;
 
 namespace DRASANEX.nantToVSTools {
     [TaskName ("slnmaker")]
@@ -1114,7 +1114,7 @@ namespace DRASANEX.nantToVSTools {
 
         protected bool IsAutoBuildable(string package)
         {
-            string version_tag = EA.PackageSystem.PackageCore.PackageMap.Instance.GetMasterVersion(package, this.Project);
+            string version_tag = DRASANEX.PackageSystem.PackageCore.PackageMap.Instance.GetMasterVersion(package, this.Project);
             if(version_tag == null)
             {
                 throw new BuildException(

@@ -186,8 +186,8 @@ namespace DRASANEX.nantToVSTools
                         }
 
                         sw.WriteLine("\tEndProjectSection");
-                        sw.WriteLine("EndProject");
                     }
+                    sw.WriteLine("EndProject");
                 }                
                 
             }
@@ -203,7 +203,7 @@ namespace DRASANEX.nantToVSTools
                     foreach(string path in other.filePath)
                     {
                         //Assumption: filePath list is sorted and no duplicate fileName inside the list
-                        if(-1 == this.filePath.BinarySearch(path, new FilenameSorter()))
+                        if(this.filePath.BinarySearch(path, new FilenameSorter()) < 0)
                         {
                             this.filePath.Add(path);
                         }
@@ -451,6 +451,8 @@ namespace DRASANEX.nantToVSTools
 			projConfigList.Clear();
 			projConfigListNoBuild.Clear();
 			projConfigListWithRwconfigVersion.Clear();
+			solutionFolderItems.Clear();
+			nestedProjects.Clear();
 		}
 
         /// <summary>

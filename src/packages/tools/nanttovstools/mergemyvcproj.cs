@@ -216,7 +216,7 @@ namespace DRASANEX.nantToVSTools
 					continue;
 				}
 
-				while (string.Empty != commonRoot && ((curRoot != commonRoot) && (string.Compare(curRoot, 1, commonRoot, 1, commonRoot.Length -1, true) != 0 || curRoot[commonRoot.Length] != '\\')))
+				while (string.Empty != commonRoot && ((curRoot != commonRoot) && (string.Compare(curRoot, 1, commonRoot, 1, commonRoot.Length -1, true) != 0 || curRoot[commonRoot.Length] != Path.DirectorySeparatorChar)))
 				{
 					commonRoot = Path.GetDirectoryName(commonRoot);
 				}
@@ -710,7 +710,7 @@ namespace DRASANEX.nantToVSTools
             {
                 string relFileName = bulkbuildFileNodes[fileNum].Attributes["RelativePath"].InnerText;
                 string absFileName = Normalize(Path.Combine(curProjRoot, relFileName));
-                absFileName = Path.GetFullPath(absFileName);
+                absFileName = Path.GetFullPath(absFileName).Replace('/', '\\');
                 bulkbuildFilePaths[absFileName] = true;
             }
 
@@ -723,7 +723,7 @@ namespace DRASANEX.nantToVSTools
 			{
 				string relFileName = fileNodes[fileNum].Attributes["RelativePath"].InnerText;
 				string absFileName = Normalize(Path.Combine(curProjRoot, relFileName));
-				absFileName = Path.GetFullPath(absFileName);
+				absFileName = Path.GetFullPath(absFileName).Replace('/', '\\');
                 string resxFileName = Path.GetDirectoryName(absFileName) + "\\" + Path.GetFileNameWithoutExtension(absFileName) + ".resX";
 
                 // ignore resx files in a source file group, because they never end up in the VCPROJ files

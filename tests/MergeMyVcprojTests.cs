@@ -1,0 +1,78 @@
+using System.IO;
+using System.Xml;
+using Xunit;
+
+namespace DRASANEX.nantToVSTools.Tests
+{
+    public class MergeMyVcprojTests
+    {
+        // A per-config .vcproj shaped like the one <nanttovcproj> writes in ${package.builddir}\config (SccLocalPath: the files' common folder)
+        static string Vcproj(string name, string config, string platform, params string[] files)
+        {
+            string cfg = config + "|" + platform;
+            string text = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<VisualStudioProject ProjectType=\"Visual C++\" Version=\"8.00\" Name=\"" + name +
+                "\" SccLocalPath=\"..\\..\\src" + (files[0].StartsWith("sub") ? "\\sub" : "") + "\" Keyword=\"" + platform + "Proj\">\n<Platforms><Platform Name=\"" + platform + "\"/></Platforms><ToolFiles/>\n" +
+                "<Configurations><Configuration Name=\"" + cfg + "\" IntermediateDirectory=\"obj\" ConfigurationType=\"4\">" +
+                "<Tool Name=\"VCCLCompilerTool\"/></Configuration></Configurations>\n<References/>\n<Files>\n";
+            foreach (string file in files)
+                text += "<File RelativePath=\"..\\..\\src\\" + file + "\"><FileConfiguration Name=\"" + cfg +
+                    "\"><Tool Name=\"VCCLCompilerTool\" ObjectFile=\"obj\\\"/></FileConfiguration></File>\n";
+            return text + "</Files>\n<Globals/>\n</VisualStudioProject>\n";
+        }
+
+        static string Task(string attributes, string inputs)
+        {
+            return "<property name=\"package.configs\" value=\"pc-vc-debug xenon-vc-debug ps3-gcc-debug pc-vc-opt\"/>\n" +
+                "<mergemyvcproj" + attributes + "><inputs><includes name=\"" + inputs + "\"/></inputs></mergemyvcproj>";
+        }
+
+        [Fact]
+        public void MergesTheConfigsAndExcludesFilesMissingInAConfig()
+        {
+            BuildRunner runner = new BuildRunner();
+            runner.Write("build/pc-vc-debug/foo.vcproj", Vcproj("foo", "pc-vc-debug", "Win32", "a.cpp", "sub\\b.cpp"));
+            runner.Write("build/xenon-vc-debug/foo.vcproj", Vcproj("foo", "xenon-vc-debug", "Xbox 360", "a.cpp", "x.cpp"));
+            runner.Write("build/ps3-gcc-debug/foo.vcproj", Vcproj("foo", "ps3-gcc-debug", "Win32", "sub\\b.cpp"));
+            string body = "<property name=\"package.builddir\" value=\"" + runner.Dir + "/build\"/>\n" +
+                Task("", runner.Dir + "/build/*/foo.vcproj");
+
+            Assert.Equal(0, runner.Run(body, "<project><masterversions><package name=\"snvsi\" version=\"1.6.1\"/></masterversions></project>"));
+
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(runner.Dir, "build/foo.vcproj"));
+            XmlElement project = doc.DocumentElement;
+            Assert.Equal("foo", project.GetAttribute("Name"));
+            Assert.Equal("..\\src", project.GetAttribute("SccLocalPath"));
+            Assert.Equal(2, project.SelectNodes("Platforms/Platform").Count);
+            foreach (string cfg in new string[] { "pc-vc-debug|Win32", "xenon-vc-debug|Xbox 360", "ps3-gcc-debug|Win32" })
+                Assert.Equal("4", ((XmlElement)project.SelectSingleNode("Configurations/Configuration[@Name='" + cfg + "']")).GetAttribute("ConfigurationType"));
+            foreach (string cfg in new string[] { "xenon-vc-debug|Win32", "pc-vc-opt|Win32", "pc-vc-opt|Xbox 360" })
+                Assert.Equal("0", ((XmlElement)project.SelectSingleNode("Configurations/Configuration[@Name='" + cfg + "']")).GetAttribute("ConfigurationType"));
+
+            string x = "Files/File[@RelativePath='..\\src\\x.cpp']/FileConfiguration";
+            Assert.Equal("TRUE", ((XmlElement)project.SelectSingleNode(x + "[@Name='pc-vc-debug|Win32']")).GetAttribute("ExcludedFromBuild"));
+            Assert.Equal("TRUE", ((XmlElement)project.SelectSingleNode(x + "[@Name='ps3-gcc-debug|Win32']")).GetAttribute("ExcludedFromBuild"));
+            Assert.Equal("", ((XmlElement)project.SelectSingleNode(x + "[@Name='xenon-vc-debug|Xbox 360']")).GetAttribute("ExcludedFromBuild"));
+            Assert.Equal(1, project.SelectNodes("Files/Filter[@Name='sub']/File[@RelativePath='..\\src\\sub\\b.cpp']/FileConfiguration[@ExcludedFromBuild='TRUE']").Count);
+            Assert.NotNull(project.SelectSingleNode("Files/Filter[@Name='Workaround for SN VSI issue']/File/FileConfiguration[@Name='ps3-gcc-debug|Win32']"));
+        }
+
+        [Theory]
+        [InlineData("", "differ/*.vcproj", "don't share the same base name")]
+        [InlineData(" name=\"m\" output=\"m.vcproj\"", "differ/foo.vcproj", "only one of 'output=<filePath>', 'name=<project name>', or none")]
+        [InlineData(" name=\"m\"", "differ/bad.vcproj", "Error trying to open")]
+        public void FailsOnBadInputsOrNames(string attributes, string inputs, string error)
+        {
+            BuildRunner runner = new BuildRunner();
+            runner.Write("differ/foo.vcproj", Vcproj("foo", "pc-vc-debug", "Win32", "a.cpp"));
+            runner.Write("differ/bar.vcproj", Vcproj("bar", "xenon-vc-debug", "Xbox 360", "a.cpp"));
+            runner.Write("differ/bad.vcproj", "not xml");
+            string body = "<property name=\"package.builddir\" value=\"" + runner.Dir + "/out\"/>\n" + Task(attributes, runner.Dir + "/" + inputs);
+
+            Assert.Equal(1, runner.Run(body, null));
+            Assert.Contains("BUILD FAILED", runner.Output);
+            Assert.Contains(error, runner.Output);
+            Assert.False(File.Exists(Path.Combine(runner.Dir, "out/m.vcproj")));
+        }
+    }
+}

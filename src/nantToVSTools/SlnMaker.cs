@@ -1205,8 +1205,8 @@ namespace DRASANEX.nantToVSTools {
             string sccProjectName;
             if (IsUsingPerforce)
             {	
-                sccProvider = "Perforce Project";
-				sccProjectName = "MSSCCI:Perforce SCM";
+                sccProvider = "MSSCCI:Perforce SCM";
+				sccProjectName = "Perforce Project";
             }
             else
             {
@@ -1274,8 +1274,8 @@ namespace DRASANEX.nantToVSTools {
 				string sccProjectName;
 				if (IsUsingPerforce)
 				{	
-					sccProvider = "Perforce Project";
-					sccProjectName = "MSSCCI:Perforce SCM";
+					sccProvider = "MSSCCI:Perforce SCM";
+					sccProjectName = "Perforce Project";
 				}
 				else
 				{

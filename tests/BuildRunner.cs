@@ -47,11 +47,17 @@ namespace DRASANEX.nantToVSTools.Tests
         // Runs <project> body (after a loadtasks of the tasks) and returns the exit code; Output holds what it printed
         public int Run(string body, string masterconfig)
         {
+            return Run(body, masterconfig, RepositoryRoot());
+        }
+
+        // As Run, with package.nantToVSTools.dir (where data\options.xml is read) set to packageDir
+        public int Run(string body, string masterconfig, string packageDir)
+        {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string buildFile = Write("build.xml", "<project>\n<loadtasks assembly=\"" +
                 Path.Combine(baseDir, "nantToVSTools.dll") + "\"/>\n" + body + "\n</project>");
             string args = "\"" + Path.Combine(baseDir, "NAnt.exe") + "\" -buildfile:\"" + buildFile + "\"" +
-                " -D:package.nantToVSTools.dir=\"" + RepositoryRoot() + "\"";
+                " -D:package.nantToVSTools.dir=\"" + packageDir + "\"";
             if (masterconfig != null)
                 args += " -masterconfigfile:\"" + Write("masterconfig.xml", masterconfig) + "\"";
 

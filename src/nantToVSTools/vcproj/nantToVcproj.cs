@@ -2010,7 +2010,7 @@ namespace DRASANEX.nantToVSTools
 				{
 					CloseFileAndThrowError(null, string.Format("Error trying to open options.xml: {0}", ex.Message));
 				}
-				catch (FileNotFoundException fnf)
+				catch (IOException fnf)
 				{
 					CloseFileAndThrowError(null, string.Format("Error trying to open options.xml: {0}", fnf.Message));
 				}

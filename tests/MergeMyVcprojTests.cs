@@ -6,7 +6,7 @@ namespace DRASANEX.nantToVSTools.Tests
 {
     public class MergeMyVcprojTests
     {
-        // A per-config .vcproj shaped like the one <nanttovcproj> writes in ${package.builddir}\config (SccLocalPath: the files' common folder)
+        // A small per-config .vcproj shaped like the one <nanttovcproj> writes
         static string Vcproj(string name, string config, string platform, params string[] files)
         {
             string cfg = config + "|" + platform;
@@ -26,17 +26,29 @@ namespace DRASANEX.nantToVSTools.Tests
                 "<mergemyvcproj" + attributes + "><inputs><includes name=\"" + inputs + "\"/></inputs></mergemyvcproj>";
         }
 
+        // <nanttovcproj> for one config of Library foo, with config-system set for it
+        static string NantToVcproj(string config, string system, string sources)
+        {
+            return "<property name=\"config-system\" value=\"" + system + "\"/>\n<nanttovcproj configname=\"" + config +
+                "\" name=\"foo\" type=\"Library\" perforce=\"true\"><sources basedir=\"${package.dir}/src\">" + sources + "</sources></nanttovcproj>\n";
+        }
+
         [Fact]
         public void MergesTheConfigsAndExcludesFilesMissingInAConfig()
         {
             BuildRunner runner = new BuildRunner();
-            runner.Write("build/pc-vc-debug/foo.vcproj", Vcproj("foo", "pc-vc-debug", "Win32", "a.cpp", "sub\\b.cpp"));
-            runner.Write("build/xenon-vc-debug/foo.vcproj", Vcproj("foo", "xenon-vc-debug", "Xbox 360", "a.cpp", "x.cpp"));
-            runner.Write("build/ps3-gcc-debug/foo.vcproj", Vcproj("foo", "ps3-gcc-debug", "Win32", "sub\\b.cpp"));
-            string body = "<property name=\"package.builddir\" value=\"" + runner.Dir + "/build\"/>\n" +
+            foreach (string file in new string[] { "src/a.cpp", "src/x.cpp", "src/sub/b.cpp" })
+                runner.Write(file, "//\n");
+            string body = "<property name=\"package.name\" value=\"foo\"/>\n<property name=\"package.version\" value=\"1.0\"/>\n" +
+                "<property name=\"package.dir\" value=\"" + runner.Dir + "\"/>\n<property name=\"package.builddir\" value=\"" + runner.Dir + "/build\"/>\n" +
+                "<optionset name=\"Library\"><option name=\"build.tasks\" value=\"cc lib\"/></optionset>\n" +
+                NantToVcproj("pc-vc-debug", "pc", "<includes name=\"a.cpp\"/><includes name=\"sub/b.cpp\"/>") +
+                NantToVcproj("xenon-vc-debug", "xenon", "<includes name=\"a.cpp\"/><includes name=\"x.cpp\"/>") +
+                NantToVcproj("ps3-gcc-debug", "ps3", "<includes name=\"sub/b.cpp\"/>") +
                 Task("", runner.Dir + "/build/*/foo.vcproj");
+            string masterconfig = "<project><masterversions><package name=\"foo\" version=\"1.0\"/><package name=\"snvsi\" version=\"1.6.1\"/></masterversions></project>";
 
-            Assert.Equal(0, runner.Run(body, "<project><masterversions><package name=\"snvsi\" version=\"1.6.1\"/></masterversions></project>"));
+            Assert.True(runner.Run(body, masterconfig) == 0, runner.Output);
 
             XmlDocument doc = new XmlDocument();
             doc.Load(Path.Combine(runner.Dir, "build/foo.vcproj"));

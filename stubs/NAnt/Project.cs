@@ -67,8 +67,6 @@ namespace NAnt.Core
             return _values.Contains(name);
         }
 
-        public int Count { get { return _names.Count; } }
-
         public IEnumerator GetEnumerator()
         {
             ArrayList entries = new ArrayList();
@@ -128,11 +126,6 @@ namespace NAnt.Core
         }
 
         public string FileName { get { return _fileName; } }
-
-        public override string ToString()
-        {
-            return _fileName;
-        }
     }
 
     /// <summary>A build error: the runner prints its message after BUILD FAILED.</summary>

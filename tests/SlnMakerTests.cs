@@ -42,7 +42,7 @@ namespace DRASANEX.nantToVSTools.Tests
             r.Write("game/tests/tests.csproj", Csproj("55555555-5555-5555-5555-555555555555"));
             r.Write("other/other.csproj", Csproj("66666666-6666-6666-6666-666666666666"));
             string body = "<property name=\"root\" value=\"" + r.Dir + "\"/>\n" + Properties +
-                "<property name=\"runtime.buildmodules\" value=\"engine app tests\"/>\n" +
+                "<property name=\"runtime.buildmodules\" value=\"app engine tests\"/>\n" +
                 "<property name=\"runtime.engine.buildtype\" value=\"Library\"/>\n" +
                 "<property name=\"runtime.app.buildtype\" value=\"Program\"/>\n" +
                 "<property name=\"runtime.tests.buildtype\" value=\"CSharpLibrary\"/>\n" +
@@ -51,7 +51,8 @@ namespace DRASANEX.nantToVSTools.Tests
                 "<property name=\"runtime.engine.builddependencies\" value=\"corelib\"/>\n" +
                 "<property name=\"package.corelib.runtime.buildmodules\" value=\"core\"/>\n" +
                 "<property name=\"runtime.app.runtime.moduledependencies\" value=\"engine\"/>\n" +
-                "<property name=\"package.sln.folders\" value=\"Tools/Editors\"/>\n" +
+                "<property name=\"package.sln.folders\" value=\"Tools/Editors Game\"/>\n" +
+                "<property name=\"package.sln.folders.Game.packages\" value=\"game\"/>\n" +
                 "<property name=\"package.sln.folders.Tools/Editors.items\" value=\"readme.txt\"/>\n" +
                 "<slnmaker perforce=\"true\">\n" +
                 "  <configmap><config prefix=\"pc-vc-debug\" bestmatch=\"pc-vc-dev-opt\"/></configmap>\n" +
@@ -83,11 +84,32 @@ namespace DRASANEX.nantToVSTools.Tests
             Assert.Contains("{44444444-4444-4444-4444-444444444444}.pc-vc-debug|Win32.ActiveCfg = pc-vc-dev-opt|Win32\n", sln);
             Assert.Contains("{55555555-5555-5555-5555-555555555555}.pc-vc-debug|Any CPU.Build.0 = pc-vc-debug|Any CPU\n", sln);
             Assert.Contains("\"Editors\", \"Editors\"", sln);
+            // engine, first reached through app's moduledependencies, is nested in the folder of its package
+            Assert.Contains("\t\t{11111111-1111-1111-1111-111111111111} = {5120D763-01E9-69C0-F8AA-1B32AA0C43BB}\n", sln);
             Assert.Contains("\t\treadme.txt = readme.txt\n", sln);
             Assert.Contains("\t\tCategoryFile = game.vsmdi\n", sln);
             Assert.Contains("localtestrun.testrunconfig", r.Read("game/game.vsmdi"));
             Assert.Contains("\t\tSccProjectName0 = Perforce Project\n", sln);
             Assert.Contains("\t\tSccProvider0 = MSSCCI:Perforce SCM\n", sln);
+        }
+
+        [Theory]
+        [InlineData("<property name=\"package.corelib.runtime.buildmodules\" value=\"core ghost\"/>",
+            "<project name=\"tool\" modules=\"editor\"><depends name=\"corelib\" failonmissing=\"false\"/></project>",
+            "{44444444-4444-4444-4444-444444444444}\"\n\tProjectSection(ProjectDependencies) = postProject\n" +
+            "\t\t{33333333-3333-3333-3333-333333333333} = {33333333-3333-3333-3333-333333333333}\n\tEndProjectSection")]
+        [InlineData("<property name=\"runtime.buildmodules\" value=\"ghost app\"/><property name=\"runtime.ghost.buildtype\" value=\"Library\"/>" +
+            "<property name=\"runtime.app.buildtype\" value=\"Program\"/><property name=\"runtime.ghost.runtime.moduledependencies\" value=\"app\"/>",
+            "<project group=\"runtime\" failonmissing=\"false\"/>",
+            "\"app\", \"app.vcproj\", \"{22222222-2222-2222-2222-222222222222}\"\nEndProject")]
+        public void LeavesOutMissingModulesWithFailOnMissingFalse(string properties, string projects, string expected)
+        {
+            BuildRunner r = Runner();
+            string body = "<property name=\"root\" value=\"" + r.Dir + "\"/>\n" + Properties + properties + "<slnmaker>" + projects + "</slnmaker>";
+            Assert.True(r.Run(body, "<project><masterversions><package name=\"corelib\" version=\"1.0\"/></masterversions></project>") == 0, r.Output);
+            string sln = r.Read("game/game.sln").Replace("\r", "");
+            Assert.Contains(expected, sln);
+            Assert.DoesNotContain("ghost", sln);
         }
 
         [Theory]

@@ -704,6 +704,8 @@ namespace DRASANEX.nantToVSTools {
 									pi.IsEASharp = IsEASharp(buildType);
 									pi.IsCSharpUnitTest = IsCSharpUnitTest(projectGroup,moduleName);
 								}
+								else
+									continue;
 								// Check for buildmodule specific dependencies first
 								if (Project.Properties.Contains(projectGroup + ".buildmodules"))
 								{
@@ -904,7 +906,7 @@ namespace DRASANEX.nantToVSTools {
 												                           Project.Properties["package.name"],
 												                           dependModule, false, null);
 												AddNewDependency (pi, fileName, projectissing,
-												                  dependModule);
+												                  Project.Properties["package.name"]);
 											}
 										}
 									}
@@ -923,7 +925,7 @@ namespace DRASANEX.nantToVSTools {
 												                           Project.Properties["package.name"],
 												                           dependModule, false, null);
 												AddNewDependency (pi, fileName, projectissing,
-												                  dependModule);
+												                  Project.Properties["package.name"]);
 											}
 										}
 									}
@@ -1072,7 +1074,7 @@ namespace DRASANEX.nantToVSTools {
                                                             else
                                                                 fileName=GetProjectFileName(dependsBuilddir,"runtime",dependProjectName,filedepend,false,dependsNode.Attributes["type"]);
 
-                                                            AddNewDependency(pi,fileName,projectissing,dependProjectName);
+                                                            AddNewDependency(pi,fileName,dependmissing,dependProjectName);
                                                         }
                                                     }
                                                     if (Project.Properties.Contains(fileTypedBuilddependencies1x1xplat))
@@ -1085,7 +1087,7 @@ namespace DRASANEX.nantToVSTools {
                                                             else
                                                                 fileName = GetProjectFileName (dependsBuilddir, "runtime", dependProjectName, filedepend, false, dependsNode.Attributes ["type"]);
 
-                                                            AddNewDependency(pi, fileName, projectissing, dependProjectName);
+                                                            AddNewDependency(pi, fileName, dependmissing, dependProjectName);
                                                         }
                                                     }
                                                 } else {

@@ -65,8 +65,23 @@ namespace DRASANEX.nantToVSTools.Tests
             Assert.Equal("TRUE", ((XmlElement)project.SelectSingleNode(x + "[@Name='pc-vc-debug|Win32']")).GetAttribute("ExcludedFromBuild"));
             Assert.Equal("TRUE", ((XmlElement)project.SelectSingleNode(x + "[@Name='ps3-gcc-debug|Win32']")).GetAttribute("ExcludedFromBuild"));
             Assert.Equal("", ((XmlElement)project.SelectSingleNode(x + "[@Name='xenon-vc-debug|Xbox 360']")).GetAttribute("ExcludedFromBuild"));
+            // a per-file object folder keeps its trailing '\'
+            Assert.EndsWith("\\", ((XmlElement)project.SelectSingleNode(x + "[@Name='xenon-vc-debug|Xbox 360']/Tool")).GetAttribute("ObjectFile"));
             Assert.Equal(1, project.SelectNodes("Files/Filter[@Name='sub']/File[@RelativePath='..\\src\\sub\\b.cpp']/FileConfiguration[@ExcludedFromBuild='TRUE']").Count);
             Assert.NotNull(project.SelectSingleNode("Files/Filter[@Name='Workaround for SN VSI issue']/File/FileConfiguration[@Name='ps3-gcc-debug|Win32']"));
+        }
+
+        [Fact]
+        public void NameWithToolConfigsAddsToolsOnce()
+        {
+            BuildRunner runner = new BuildRunner();
+            runner.Write("in/foo.vcproj", Vcproj("foo", "pc-vc-tool-debug", "Win32", "a.cpp"));
+            string body = "<property name=\"package.configs\" value=\"pc-vc-tool-debug pc-vc-tool-opt\"/>\n" +
+                "<property name=\"package.builddir\" value=\"" + runner.Dir + "/out\"/>\n" +
+                "<mergemyvcproj name=\"foo\"><inputs><includes name=\"" + runner.Dir + "/in/foo.vcproj\"/></inputs></mergemyvcproj>";
+
+            Assert.True(runner.Run(body, null) == 0, runner.Output);
+            Assert.Contains("Name=\"foo-tools\"", runner.Read("out/foo-tools.vcproj"));
         }
 
         [Theory]

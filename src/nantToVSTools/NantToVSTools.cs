@@ -68,7 +68,7 @@ namespace DRASANEX.nantToVSTools
         }
 
         /// <summary>
-        /// Returns the path of file relative to dir, with '\' as separator.
+        /// Returns the path of file relative to dir, with '\' as separator; a folder, ending in a separator, keeps a trailing '\'.
         /// A file on another drive than dir stays absolute.
         /// </summary>
         public static string GetRelativeFileName(string file, string dir)
@@ -90,7 +90,9 @@ namespace DRASANEX.nantToVSTools
             for (int i = common; i < fileParts.Count; i++)
                 relative.Append((string)fileParts[i]).Append('\\');
             if (relative.Length == 0)
-                return ".";
+                relative.Append(@".\");
+            if (file.EndsWith(@"\") || file.EndsWith("/"))
+                return relative.ToString();
             return relative.ToString(0, relative.Length - 1);
         }
 
@@ -226,7 +228,7 @@ namespace DRASANEX.nantToVSTools
         public static void WritePerforceSettings(XmlTextWriter writer, string projectRoot, string packageRoot, string vcprojPath, string version)
         {
             writer.WriteAttributeString("SccProjectName", "Perforce Project");
-            writer.WriteAttributeString("SccLocalPath", GetRelativeFileName(packageRoot, Path.GetDirectoryName(vcprojPath)));
+            writer.WriteAttributeString("SccLocalPath", GetRelativeFileName(packageRoot, Path.GetDirectoryName(vcprojPath)).TrimEnd('\\'));
             writer.WriteAttributeString("SccProvider", "MSSCCI:Perforce SCM");
         }
     }

@@ -100,15 +100,6 @@ namespace DRASANEX.nantToVSTools
 			set
 			{
                 _name = value;
-                if (_name != null)
-                {
-                    if (NantToVSTools.IsToolConfigBuild(Project.Properties["package.configs"]))
-                    {
-                        string extension = Path.GetExtension(_name);
-                        string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(_name);
-                        _name = fileNameWithoutExtension + "-tools" + extension;
-                    }
-                }
 			}
 		}
 

@@ -10,15 +10,15 @@ namespace DRASANEX.nantToVSTools.Tests
         const string Masterconfig = "<project><masterversions><package name=\"VisualStudio\" version=\"8.0.50727\"/>" +
             "<package name=\"demo\" version=\"1.0\"/></masterversions></project>";
 
-        // A pc Program: switches one a line, a.cpp with its own optionset, a bulk build file and a custom build step
-        static string Body(BuildRunner r, string ccOptions, string fileCcOptions)
+        // A Program of config (pc-vc-opt, ps3-gcc-opt): switches one a line, a.cpp with its own optionset, a bulk build file and a custom build step
+        static string Body(BuildRunner r, string config, string ccOptions, string fileCcOptions)
         {
             foreach (string name in new string[] { "pkg/src/a.cpp", "pkg/src/b.cpp", "pkg/src/sub/c.cpp", "pkg/src/shader.fx", "pkg/bulk.cpp" })
                 r.Write(name, "//\n");
             return "<property name=\"package.name\" value=\"demo\"/>\n" +
                 "<property name=\"package.version\" value=\"1.0\"/>\n" +
                 "<property name=\"package.builddir\" value=\"" + r.Dir + "/build\"/>\n" +
-                "<property name=\"config-system\" value=\"pc\"/>\n" +
+                "<property name=\"config-system\" value=\"" + config.Substring(0, config.IndexOf('-')) + "\"/>\n" +
                 "<property name=\"cc.options\" value=\"" + ccOptions + "\"/>\n" +
                 "<property name=\"cc.defines\" value=\"NDEBUG\"/>\n" +
                 "<property name=\"link.options\" value=\"/nologo&#10;/OUT:%outputdir%/%outputname%.exe&#10;/SUBSYSTEM:CONSOLE&#10;/DEBUG\"/>\n" +
@@ -27,7 +27,7 @@ namespace DRASANEX.nantToVSTools.Tests
                 "<property name=\"runtime.vcproj.custom-build-outputs.fxc\" value=\"shader.fxo\"/>\n" +
                 "<optionset name=\"own\"><option name=\"cc.options\" value=\"" + fileCcOptions + "\"/></optionset>\n" +
                 "<optionset name=\"Program\"><option name=\"build.tasks\" value=\"cc link\"/></optionset>\n" +
-                "<nanttovcproj configname=\"pc-vc-opt\" name=\"app\" type=\"Program\" workingdir=\"c:\\run\">\n" +
+                "<nanttovcproj configname=\"" + config + "\" name=\"app\" type=\"Program\" workingdir=\"c:\\run\">\n" +
                 "  <sources basedir=\"" + r.Dir + "/pkg\"><includes name=\"src/a.cpp\" optionset=\"own\"/>" +
                 "<includes name=\"src/b.cpp\"/><includes name=\"src/sub/c.cpp\"/><includes name=\"src/shader.fx\"/><includes name=\"bulk.cpp\"/></sources>\n" +
                 "  <bulkbuildfiles basedir=\"" + r.Dir + "/pkg\"><includes name=\"bulk.cpp\"/></bulkbuildfiles>\n" +
@@ -44,7 +44,7 @@ namespace DRASANEX.nantToVSTools.Tests
         public void WritesVcprojWithToolAttributesFromSwitchesFilesAndFilters()
         {
             BuildRunner r = new BuildRunner();
-            int code = r.Run(Body(r, "/c&#10;/nologo&#10;/W4&#10;/O2&#10;/MD&#10;/EHsc&#10;/wd4100&#10;/wd4127", "/c&#10;/O1&#10;/GR"), Masterconfig);
+            int code = r.Run(Body(r, "pc-vc-opt", "/c&#10;/nologo&#10;/W4&#10;/O2&#10;/MD&#10;/EHsc&#10;/wd4100&#10;/wd4127", "/c&#10;/O1&#10;/GR"), Masterconfig);
             Assert.True(code == 0, r.Output);
 
             XmlDocument doc = new XmlDocument();
@@ -72,13 +72,21 @@ namespace DRASANEX.nantToVSTools.Tests
             Assert.NotNull(doc.SelectSingleNode(files + "Filter[@Name='sub']/File[contains(@RelativePath,'c.cpp')]"));
             Assert.Equal("fxc.exe shader.fx", Attribute(doc, files + "File[contains(@RelativePath,'shader.fx')]//Tool[@Name='VCCustomBuildTool']/@CommandLine"));
             Assert.Contains("WorkingDirectory=\"c:\\run\"", r.Read("build/pc-vc-opt/app.vcproj.user"));
+
+            // gcc: a switch that sets an attribute is not repeated in AdditionalOptions
+            Assert.True(r.Run(Body(r, "ps3-gcc-opt", "-c&#10;-O2&#10;-Wall&#10;-fno-exceptions&#10;-fno-rtti&#10;-ffast-math", "-c&#10;-O1"), Masterconfig) == 0, r.Output);
+            doc.LoadXml(r.Read("build/ps3-gcc-opt/app.vcproj").TrimStart('\uFEFF'));
+            cc = "/VisualStudioProject/Configurations/Configuration[@Name='ps3-gcc-opt|Win32']/Tool[@Name='VCCLCompilerTool']";
+            Assert.Equal("3", Attribute(doc, cc + "/@WarningLevel"));
+            Assert.Equal("0", Attribute(doc, cc + "/@ExceptionHandling"));
+            Assert.Equal(" -ffast-math", Attribute(doc, cc + "/@AdditionalOptions"));
         }
 
         [Fact]
         public void UnknownSwitchFailsNamingIt()
         {
             BuildRunner r = new BuildRunner();
-            Assert.Equal(1, r.Run(Body(r, "/c&#10;/O2", "/c&#10;/Qbogus"), Masterconfig));
+            Assert.Equal(1, r.Run(Body(r, "pc-vc-opt", "/c&#10;/O2", "/c&#10;/Qbogus"), Masterconfig));
             Assert.Contains("BUILD FAILED", r.Output);
             Assert.Contains("cc: option /Qbogus has not been recognized.", r.Output);
             Assert.False(File.Exists(Path.Combine(r.Dir, "build/pc-vc-opt/app.vcproj")));
@@ -88,7 +96,7 @@ namespace DRASANEX.nantToVSTools.Tests
         public void ConflictingValuesOfASetOnceRuleFail()
         {
             BuildRunner r = new BuildRunner();
-            Assert.Equal(1, r.Run(Body(r, "/c&#10;/O2&#10;/Od", "/c"), Masterconfig));
+            Assert.Equal(1, r.Run(Body(r, "pc-vc-opt", "/c&#10;/O2&#10;/Od", "/c"), Masterconfig));
             Assert.Contains("cc: /Od: Compiler XML name Optimization already has a conflicting setting 2.", r.Output);
         }
 
@@ -96,10 +104,10 @@ namespace DRASANEX.nantToVSTools.Tests
         public void MissingOptionsXmlOrPackageFails()
         {
             BuildRunner r = new BuildRunner();
-            Assert.Equal(1, r.Run(Body(r, "/c", "/c"), Masterconfig, Path.Combine(r.Dir, "nowhere")));
+            Assert.Equal(1, r.Run(Body(r, "pc-vc-opt", "/c", "/c"), Masterconfig, Path.Combine(r.Dir, "nowhere")));
             Assert.Contains("Error trying to open options.xml:", r.Output);
 
-            Assert.Equal(1, r.Run(Body(r, "/c", "/c"), Masterconfig.Replace("\"demo\"", "\"other\"")));
+            Assert.Equal(1, r.Run(Body(r, "pc-vc-opt", "/c", "/c"), Masterconfig.Replace("\"demo\"", "\"other\"")));
             Assert.Contains("ERROR: Package 'demo-1.0' listed in masterconfig not found.", r.Output);
         }
     }

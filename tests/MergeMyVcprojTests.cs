@@ -84,6 +84,18 @@ namespace DRASANEX.nantToVSTools.Tests
             Assert.Contains("Name=\"foo-tools\"", runner.Read("out/foo-tools.vcproj"));
         }
 
+        [Fact]
+        public void SccPathsDifferingInCaseShareTheirFolder()
+        {
+            BuildRunner runner = new BuildRunner();
+            runner.Write("in/a/foo.vcproj", Vcproj("foo", "pc-vc-debug", "Win32", "a.cpp"));
+            runner.Write("in/b/foo.vcproj", Vcproj("foo", "pc-vc-opt", "Win32", "a.cpp").Replace("SccLocalPath=\"..\\..\\src", "SccLocalPath=\"..\\..\\SRC"));
+            string body = "<property name=\"package.builddir\" value=\"" + runner.Dir + "/out\"/>\n" + Task("", runner.Dir + "/in/*/foo.vcproj");
+
+            Assert.True(runner.Run(body, null) == 0, runner.Output);
+            Assert.Contains("SccLocalPath=\"..\\src\"", runner.Read("out/foo.vcproj"));
+        }
+
         [Theory]
         [InlineData("", "differ/*.vcproj", "don't share the same base name")]
         [InlineData(" name=\"m\" output=\"m.vcproj\"", "differ/foo.vcproj", "only one of 'output=<filePath>', 'name=<project name>', or none")]

@@ -325,16 +325,16 @@ namespace DRASANEX.nantToVSTools
             string path = basePath;
 
             //Remove leading .\ .\\  ./ .//
-            while(Regex.IsMatch(fileName, @"^\." + slash))
+            while(Regex.IsMatch(fileName, @"^\." + Regex.Escape(slash)))
             {
-                fileName = Regex.Replace(fileName, @"^\." + slash, "");
+                fileName = Regex.Replace(fileName, @"^\." + Regex.Escape(slash), "");
             }
 
             int upLevel = 0;
 
-            while (Regex.IsMatch(fileName, @"^\.\." + slash))
+            while (Regex.IsMatch(fileName, @"^\.\." + Regex.Escape(slash)))
             {
-                fileName = Regex.Replace(fileName, @"^\.\." + slash, "");
+                fileName = Regex.Replace(fileName, @"^\.\." + Regex.Escape(slash), "");
                 upLevel++;
             }
 

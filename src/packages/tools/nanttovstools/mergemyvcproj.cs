@@ -207,7 +207,7 @@ namespace DRASANEX.nantToVSTools
 					continue;
 				}
 
-				while (string.Empty != commonRoot && ((curRoot != commonRoot) && (string.Compare(curRoot, 1, commonRoot, 1, commonRoot.Length -1, true) != 0 || curRoot[commonRoot.Length] != Path.DirectorySeparatorChar)))
+				while (string.Empty != commonRoot && ((curRoot != commonRoot) && (string.Compare(curRoot, 1, commonRoot, 1, commonRoot.Length -1, true) != 0 || (curRoot.Length > commonRoot.Length && curRoot[commonRoot.Length] != Path.DirectorySeparatorChar))))
 				{
 					commonRoot = Path.GetDirectoryName(commonRoot);
 				}

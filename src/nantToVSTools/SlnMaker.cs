@@ -536,7 +536,7 @@ namespace DRASANEX.nantToVSTools {
                 if (GetConditionAttribute (node, "project"))
                 {
                     //process 'failonmissing' attribute
-                    bool projectissing=GetFailOnMissingAttribute(node,"project");
+                    bool projectFailOnMissing=GetFailOnMissingAttribute(node,"project");
                     XmlNodeList dependNodes = node.SelectNodes("./depends");
                     ProjectInfo pi = null;
                     string outputDir = null;
@@ -576,7 +576,7 @@ namespace DRASANEX.nantToVSTools {
 											                         projectModulesName, false,
 											                         node.Attributes ["type"]);
 
-											pi = AddNewProjectInfo (fileName, projectissing,
+											pi = AddNewProjectInfo (fileName, projectFailOnMissing,
 											                        Project.Properties["package.name"]);
 											if (pi != null) {
 												count++;
@@ -589,7 +589,7 @@ namespace DRASANEX.nantToVSTools {
 									                               "runtime", aProjectName,
 									                               aProjectName, false,
 									                               node.Attributes ["type"]);
-									pi = AddNewProjectInfo (fileName, projectissing,
+									pi = AddNewProjectInfo (fileName, projectFailOnMissing,
 									                        Project.Properties["package.name"]);
 								}
 							}
@@ -640,11 +640,11 @@ namespace DRASANEX.nantToVSTools {
 									buildTypeName = string.Format("{0}.buildtype", moduleName);
 								}
 
-								string spu1xcpp, spu1xcpp1x;
-								spu1xcpp = "";
-								spu1xcpp1x = "";
+								string buildmodulesSuffix, otherBuildmodulesSuffix;
+								buildmodulesSuffix = "";
+								otherBuildmodulesSuffix = "";
 
-								string moduleBuildsType;
+								string platBuilddependenciesName;
 								string config_system = Project.Properties["config-system"];
 								string cc = Project.Properties["cc"];
 								string buildType = Project.Properties[buildTypeName];
@@ -665,13 +665,13 @@ namespace DRASANEX.nantToVSTools {
 									string spucc = Project.NamedOptionSets["ps3spu"].Options["cc"];
 									if (cc.Equals(spucc))
 									{
-										spu1xcpp = ".spu";
-										spu1xcpp1x = "";
+										buildmodulesSuffix = ".spu";
+										otherBuildmodulesSuffix = "";
 									}
 									else
 									{
-										spu1xcpp1x = ".spu";
-										spu1xcpp = "";
+										otherBuildmodulesSuffix = ".spu";
+										buildmodulesSuffix = "";
 									}
 								}
 								
@@ -697,7 +697,7 @@ namespace DRASANEX.nantToVSTools {
 									}
 								}
 
-                                pi=AddNewProjectInfo(fileName,projectissing,Project.Properties["package.name"]);
+                                pi=AddNewProjectInfo(fileName,projectFailOnMissing,Project.Properties["package.name"]);
                                 // set up the csharp variable
                                 if (pi != null)
 								{
@@ -710,12 +710,12 @@ namespace DRASANEX.nantToVSTools {
 								if (Project.Properties.Contains(projectGroup + ".buildmodules"))
 								{
 									buildTypeName = string.Format("{0}.{1}.builddependencies", projectGroup, moduleName);
-									moduleBuildsType = string.Format("{0}.{1}.builddependencies.{2}",projectGroup, moduleName,Project.Properties["config-system"]);
+									platBuilddependenciesName = string.Format("{0}.{1}.builddependencies.{2}",projectGroup, moduleName,Project.Properties["config-system"]);
 								}
 								else
 								{
 									buildTypeName = string.Format("{0}.builddependencies", moduleName);
-									moduleBuildsType = string.Format("{0}.builddependencies.{1}", moduleName, Project.Properties["config-system"]);
+									platBuilddependenciesName = string.Format("{0}.builddependencies.{1}", moduleName, Project.Properties["config-system"]);
 								}
 								string builddependencies = string.Empty;
 								
@@ -724,10 +724,10 @@ namespace DRASANEX.nantToVSTools {
 									builddependencies = Project.Properties[buildTypeName];
 								}
 
-								if (Project.Properties.Contains(moduleBuildsType))
+								if (Project.Properties.Contains(platBuilddependenciesName))
 								{
 									builddependencies = builddependencies + " " +
-										Project.Properties[moduleBuildsType];
+										Project.Properties[platBuilddependenciesName];
 								}
 
 								if (builddependencies != string.Empty)
@@ -737,83 +737,83 @@ namespace DRASANEX.nantToVSTools {
 									{
 										if (depend != string.Empty && IsAutoBuildable (depend) && !IsZeroModulePackage (projectGroup, moduleName, depend))
 										{
-                                            string spu2xcpp, spu2xcpp2X, ps2xcpp;
-                                            spu2xcpp = "";
-											spu2xcpp2X = "";
-											ps2xcpp = "";
-											string buildmodules1x1x, buildmodules2xplat;
-											buildmodules2xplat = "";
-											buildmodules1x1x = string.Format("{3}.{2}.{0}.{1}.buildmodules", depend, "runtime", moduleName,projectGroup);
-											string buildmodules1xplat = string.Format("{4}.{3}.{0}.{1}.buildmodules.{2}",depend,"runtime",Project.Properties["config-system"],moduleName,projectGroup);
+                                            string otherBuildmodulesName, platBuildmodulesName, otherPlatBuildmodulesName;
+                                            otherBuildmodulesName = "";
+											platBuildmodulesName = "";
+											otherPlatBuildmodulesName = "";
+											string moduleBuildmodulesName, buildmodulesName;
+											buildmodulesName = "";
+											moduleBuildmodulesName = string.Format("{3}.{2}.{0}.{1}.buildmodules", depend, "runtime", moduleName,projectGroup);
+											string moduleBuildmodulesPlatName = string.Format("{4}.{3}.{0}.{1}.buildmodules.{2}",depend,"runtime",Project.Properties["config-system"],moduleName,projectGroup);
 											if (moduleName == projectGroup)
 											{
-												buildmodules1x1x = string.Format("{2}.{0}.{1}.buildmodules", depend, "runtime", projectGroup);
-												buildmodules1xplat = string.Format("{3}.{0}.{1}.buildmodules.{2}", depend, "runtime", Project.Properties["config-system"],projectGroup);
+												moduleBuildmodulesName = string.Format("{2}.{0}.{1}.buildmodules", depend, "runtime", projectGroup);
+												moduleBuildmodulesPlatName = string.Format("{3}.{0}.{1}.buildmodules.{2}", depend, "runtime", Project.Properties["config-system"],projectGroup);
 											}
-											if (Project.Properties.Contains(buildmodules1x1x))
+											if (Project.Properties.Contains(moduleBuildmodulesName))
 											{
-											    	buildmodules2xplat = NantToVSTools.TrimBlanks(Project.Properties[buildmodules1x1x]);
+											    	buildmodulesName = NantToVSTools.TrimBlanks(Project.Properties[moduleBuildmodulesName]);
 
-											    	if (buildmodules2xplat == "")
+											    	if (buildmodulesName == "")
 											    	{
 
-												        buildmodules2xplat = string.Format("package.{0}.runtime.buildmodules{1}", depend, spu1xcpp);
-													        spu2xcpp = string.Format("package.{0}.runtime.buildmodules{1}", depend, spu1xcpp1x);
+												        buildmodulesName = string.Format("package.{0}.runtime.buildmodules{1}", depend, buildmodulesSuffix);
+													        otherBuildmodulesName = string.Format("package.{0}.runtime.buildmodules{1}", depend, otherBuildmodulesSuffix);
 											        }
 											        else
 											        {
-											        	buildmodules2xplat = buildmodules1x1x;
+											        	buildmodulesName = moduleBuildmodulesName;
 											        }
 											}
 											else
 											{
-												buildmodules2xplat = string.Format("package.{0}.runtime.buildmodules{1}", depend, spu1xcpp);
-												spu2xcpp = string.Format("package.{0}.runtime.buildmodules{1}", depend, spu1xcpp1x);
+												buildmodulesName = string.Format("package.{0}.runtime.buildmodules{1}", depend, buildmodulesSuffix);
+												otherBuildmodulesName = string.Format("package.{0}.runtime.buildmodules{1}", depend, otherBuildmodulesSuffix);
 											}
 
-                                            if (Project.Properties.Contains(buildmodules1xplat))
+                                            if (Project.Properties.Contains(moduleBuildmodulesPlatName))
 					                        {
-					                            spu2xcpp2X = NantToVSTools.TrimBlanks(Project.Properties[buildmodules1xplat]);
-					                            if (spu2xcpp2X == "")
+					                            platBuildmodulesName = NantToVSTools.TrimBlanks(Project.Properties[moduleBuildmodulesPlatName]);
+					                            if (platBuildmodulesName == "")
 						                        {
-					                                spu2xcpp2X = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], spu1xcpp);
-					                                ps2xcpp = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], spu1xcpp1x);
+					                                platBuildmodulesName = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], buildmodulesSuffix);
+					                                otherPlatBuildmodulesName = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], otherBuildmodulesSuffix);
 						                        }
 						                        else
 						                        {
-                                                    spu2xcpp2X = buildmodules1xplat;
+                                                    platBuildmodulesName = moduleBuildmodulesPlatName;
 						                        }
                                             }
 					                        else
                                             {
-												spu2xcpp2X = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], spu1xcpp);
-												ps2xcpp = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], spu1xcpp1x);
+												platBuildmodulesName = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], buildmodulesSuffix);
+												otherPlatBuildmodulesName = string.Format("package.{0}.runtime.buildmodules{2}.{1}", depend, Project.Properties["config-system"], otherBuildmodulesSuffix);
                                             }
 
-											if (Project.Properties.Contains(buildmodules2xplat) || Project.Properties.Contains(spu2xcpp2X))
+											if (Project.Properties.Contains(buildmodulesName) || Project.Properties.Contains(platBuildmodulesName))
 											{
 												projectBuilddir=Project.Properties[string.Format("package.{0}.builddir",depend)];
 
-												if (Project.Properties.Contains(buildmodules2xplat))
+												if (Project.Properties.Contains(buildmodulesName))
 												{
-													string fileTypedBuilddependencies=Project.Properties[buildmodules2xplat];
-													if (Project.Properties["config-system"] == "ps3" && !buildmodules2xplat.EndsWith(".spu"))
+													string fileTypedBuilddependencies=Project.Properties[buildmodulesName];
+													if (Project.Properties["config-system"] == "ps3" && !buildmodulesName.EndsWith(".spu"))
 													{
 														string fileBuilddependencies = "";
-														string invalidSpu2xcpp1x = "";
-														if(Project.Properties.Contains(spu2xcpp))
-														    fileBuilddependencies = Project.Properties[spu2xcpp];
-														string[] spu2xcpp1xfileTypedBuilddependency = NantToVSTools.TrimAndSplit(fileTypedBuilddependencies);
-														foreach (string filedepend in spu2xcpp1xfileTypedBuilddependency)
+														string filteredModules = "";
+														if(Project.Properties.Contains(otherBuildmodulesName))
+														    fileBuilddependencies = Project.Properties[otherBuildmodulesName];
+														string[] dependModules = NantToVSTools.TrimAndSplit(fileTypedBuilddependencies);
+														foreach (string filedepend in dependModules)
 														{
 															if ( !ListContainsString(fileBuilddependencies,filedepend))
 															{
-																invalidSpu2xcpp1x += " " + filedepend;
+																filteredModules += " " + filedepend;
 															}
 															else if (!Project.Properties.Contains("package." + depend + "." +filedepend + ".islibrary"))
-																invalidSpu2xcpp1x += " " + filedepend;
+																filteredModules += " " + filedepend;
 														}
-														fileTypedBuilddependencies = invalidSpu2xcpp1x;
+														fileTypedBuilddependencies = filteredModules;
 													}
                                                     foreach (string filedepend in NantToVSTools.TrimAndSplit(fileTypedBuilddependencies))
 													{
@@ -823,32 +823,32 @@ namespace DRASANEX.nantToVSTools {
                                                                 fileName=GetProjectFileName(projectBuilddir,"runtime",depend,filedepend,true,null);
                                                             else
                                                                 fileName=GetProjectFileName(projectBuilddir,"runtime",depend,filedepend,false,null);
-															AddNewDependency(pi,fileName,projectissing,depend);
+															AddNewDependency(pi,fileName,projectFailOnMissing,depend);
 														}
 													}
 												}
-												if (Project.Properties.Contains(spu2xcpp2X))
+												if (Project.Properties.Contains(platBuildmodulesName))
 												{
-													string spu2xcppfileTypedBuilddependencies = Project.Properties[spu2xcpp2X];
-													if (Project.Properties["config-system"] == "ps3" && spu2xcpp2X.IndexOf(".spu.") == -1)
+													string platFileTypedBuilddependencies = Project.Properties[platBuildmodulesName];
+													if (Project.Properties["config-system"] == "ps3" && platBuildmodulesName.IndexOf(".spu.") == -1)
 													{
 														string fileBuilddependencies = "";
-														string invalidSpu2xcpp1x = "";
-														if(Project.Properties.Contains(ps2xcpp))
-														    fileBuilddependencies = Project.Properties[ps2xcpp];
-														string[] spu2xcpp1xfileTypedBuilddependency = NantToVSTools.TrimAndSplit(spu2xcppfileTypedBuilddependencies);
-														foreach (string filedepend in spu2xcpp1xfileTypedBuilddependency)
+														string filteredModules = "";
+														if(Project.Properties.Contains(otherPlatBuildmodulesName))
+														    fileBuilddependencies = Project.Properties[otherPlatBuildmodulesName];
+														string[] dependModules = NantToVSTools.TrimAndSplit(platFileTypedBuilddependencies);
+														foreach (string filedepend in dependModules)
 														{
 															if (!ListContainsString(fileBuilddependencies,filedepend))
 															{
-																invalidSpu2xcpp1x += " " + filedepend;
+																filteredModules += " " + filedepend;
 															}
 															else if(!Project.Properties.Contains("package." + depend + "." +filedepend + ".islibrary"))
-																invalidSpu2xcpp1x += " " + filedepend;
+																filteredModules += " " + filedepend;
 														}
-														spu2xcppfileTypedBuilddependencies = invalidSpu2xcpp1x;
+														platFileTypedBuilddependencies = filteredModules;
 													}
-                                                    foreach (string filedepend in NantToVSTools.TrimAndSplit(spu2xcppfileTypedBuilddependencies))
+                                                    foreach (string filedepend in NantToVSTools.TrimAndSplit(platFileTypedBuilddependencies))
 													{
 														if (filedepend != string.Empty)
 														{
@@ -856,12 +856,12 @@ namespace DRASANEX.nantToVSTools {
                                                                 fileName=GetProjectFileName(projectBuilddir,"runtime",depend,filedepend,true,null);
                                                             else
                                                                 fileName=GetProjectFileName(projectBuilddir,"runtime",depend,filedepend,false,null);
-															AddNewDependency(pi,fileName,projectissing,depend);
+															AddNewDependency(pi,fileName,projectFailOnMissing,depend);
 														}
                                                     }
                                                 }
                                             }
-                                            else if (!Project.Properties.Contains(spu2xcpp) && !Project.Properties.Contains(ps2xcpp))
+                                            else if (!Project.Properties.Contains(otherBuildmodulesName) && !Project.Properties.Contains(otherPlatBuildmodulesName))
                                             {
 												projectBuilddir = Project.Properties[string.Format("package.{0}.builddir", depend)];
                                                 if (moduleName.StartsWith("cross"))
@@ -869,7 +869,7 @@ namespace DRASANEX.nantToVSTools {
                                                 else
                                                     fileName=GetProjectFileName(projectBuilddir,"runtime",depend,depend,false,null);
 
-												AddNewDependency(pi,fileName,projectissing,depend);
+												AddNewDependency(pi,fileName,projectFailOnMissing,depend);
 											}
 										}
 									}
@@ -889,12 +889,12 @@ namespace DRASANEX.nantToVSTools {
 										runTypes = new string[] { "runtime" };
 									else
 										runTypes = new string[] { "runtime", projectGroup};
-								foreach (string runtype1x in runTypes) 
+								foreach (string runType in runTypes) 
 								{
 									if (runtimeOnly)
-										buildTypeName = string.Format("{0}.{1}.moduledependencies", moduleName, runtype1x);
+										buildTypeName = string.Format("{0}.{1}.moduledependencies", moduleName, runType);
 									else 
-										buildTypeName = string.Format("{0}.{1}.{2}.moduledependencies", projectGroup, moduleName, runtype1x);
+										buildTypeName = string.Format("{0}.{1}.{2}.moduledependencies", projectGroup, moduleName, runType);
 
 									if (Project.Properties.Contains(buildTypeName))
 									{
@@ -902,29 +902,29 @@ namespace DRASANEX.nantToVSTools {
 										foreach (string dependModule in moduleDependents) {
 											if (dependModule != string.Empty) {
 												fileName = GetProjectFileName (projectBuilddir, 
-																		   runtype1x,
+																		   runType,
 												                           Project.Properties["package.name"],
 												                           dependModule, false, null);
-												AddNewDependency (pi, fileName, projectissing,
+												AddNewDependency (pi, fileName, projectFailOnMissing,
 												                  Project.Properties["package.name"]);
 											}
 										}
 									}
 									string configSystem = Project.Properties["config-system"];
 									if (runtimeOnly) 
-										buildTypeName = string.Format("{0}.{2}.moduledependencies.{1}", moduleName, configSystem, runtype1x);
+										buildTypeName = string.Format("{0}.{2}.moduledependencies.{1}", moduleName, configSystem, runType);
 									else
-										buildTypeName = string.Format("{0}.{1}.{3}.moduledependencies.{2}",projectGroup,moduleName,configSystem,runtype1x);
+										buildTypeName = string.Format("{0}.{1}.{3}.moduledependencies.{2}",projectGroup,moduleName,configSystem,runType);
 									if (Project.Properties.Contains(buildTypeName))
 									{
 										string[] moduleDependents = NantToVSTools.TrimAndSplit(Project.Properties[buildTypeName]);
 										foreach (string dependModule in moduleDependents) {
 											if (dependModule != string.Empty) {
 												fileName = GetProjectFileName (projectBuilddir, 
-																		   runtype1x,
+																		   runType,
 												                           Project.Properties["package.name"],
 												                           dependModule, false, null);
-												AddNewDependency (pi, fileName, projectissing,
+												AddNewDependency (pi, fileName, projectFailOnMissing,
 												                  Project.Properties["package.name"]);
 											}
 										}
@@ -936,7 +936,7 @@ namespace DRASANEX.nantToVSTools {
 
 					} else {
 						fileName = Project.ExpandProperties (projectPathAttribute.InnerText);
-						pi = AddNewProjectInfo (Path.GetFullPath (fileName), projectissing, Project.Properties ["package.name"]);
+						pi = AddNewProjectInfo (Path.GetFullPath (fileName), projectFailOnMissing, Project.Properties ["package.name"]);
 					}
 					if (pi != null && projectGroup == string.Empty) {
 						for (int i = 0; i < dependNodes.Count; i++) {
@@ -974,7 +974,7 @@ namespace DRASANEX.nantToVSTools {
 
 							//process  if and unless attribute
 							if (GetConditionAttribute (dependsNode, "depends")) {
-								bool dependmissing = GetFailOnMissingAttribute (dependsNode, "depends");
+								bool dependFailOnMissing = GetFailOnMissingAttribute (dependsNode, "depends");
 								if (dependsName != string.Empty) {
 									GetProjectType (dependsNode.Attributes ["type"]);
 									string[] projectNames =
@@ -999,11 +999,11 @@ namespace DRASANEX.nantToVSTools {
                                                     NantToVSTools.
                                                 TrimAndSplit (Project.
                                                               ExpandProperties (projectModulesAttribute.InnerText));
-                                                foreach (string tmprojectModulesName in tmpProjectModules) {
+                                                foreach (string tmpProjectModulesName in tmpProjectModules) {
                                                     string csprojPath =
                                                     GetProjectFileName (outputDir,
                                                                         "runtime", tmpProjectName,
-                                                                        tmprojectModulesName, false,
+                                                                        tmpProjectModulesName, false,
                                                                         node.Attributes ["type"]);
                                                     
                                                     ProjectInfo pi1 = (ProjectInfo)ProjectInfos[csprojPath];
@@ -1025,7 +1025,7 @@ namespace DRASANEX.nantToVSTools {
                                                                                         dependsNode.
                                                                                             Attributes
                                                                                             ["type"]);
-                                                                AddNewDependency (pi1, dependsFileName, dependmissing, dependProjectName);
+                                                                AddNewDependency (pi1, dependsFileName, dependFailOnMissing, dependProjectName);
                                                             }
                                                         }
                                                     } else {
@@ -1035,13 +1035,13 @@ namespace DRASANEX.nantToVSTools {
                                                                             dependProjectName, false,
                                                                             dependsNode.Attributes [
                                                                             "type"]);
-                                                        AddNewDependency (pi1, dependsFileName, dependmissing, dependProjectName);
+                                                        AddNewDependency (pi1, dependsFileName, dependFailOnMissing, dependProjectName);
                                                     }
                                                 }
                                             } else {
 
                                                 string fileTypedBuilddependencies = string.Format ("package.{0}.runtime.buildmodules", dependProjectName);
-                                                string fileTypedBuilddependencies1x1xplat = string.Format ("package.{0}.runtime.buildmodules.{1}", dependProjectName,Project.Properties["config-system"]);
+                                                string fileTypedBuilddependenciesPlat = string.Format ("package.{0}.runtime.buildmodules.{1}", dependProjectName,Project.Properties["config-system"]);
 
                                                 if (dependsModulesAttribute != null) {
                                                     dependsFileName = string.Empty;
@@ -1055,9 +1055,9 @@ namespace DRASANEX.nantToVSTools {
                                                                                               dependsModulesName, false,
                                                                                               dependsNode.Attributes [
                                                                                                   "type"]);
-                                                        AddNewDependency (pi, dependsFileName, dependmissing, dependProjectName);
+                                                        AddNewDependency (pi, dependsFileName, dependFailOnMissing, dependProjectName);
                                                     }
-                                                } else if (Project.Properties.Contains(fileTypedBuilddependencies) || Project.Properties.Contains(fileTypedBuilddependencies1x1xplat)) {
+                                                } else if (Project.Properties.Contains(fileTypedBuilddependencies) || Project.Properties.Contains(fileTypedBuilddependenciesPlat)) {
                                                     string pdefaultModulesAttributeText = "";
                                                     if(defaultModulesAttribute!=null)
                                                     {
@@ -1074,20 +1074,20 @@ namespace DRASANEX.nantToVSTools {
                                                             else
                                                                 fileName=GetProjectFileName(dependsBuilddir,"runtime",dependProjectName,filedepend,false,dependsNode.Attributes["type"]);
 
-                                                            AddNewDependency(pi,fileName,dependmissing,dependProjectName);
+                                                            AddNewDependency(pi,fileName,dependFailOnMissing,dependProjectName);
                                                         }
                                                     }
-                                                    if (Project.Properties.Contains(fileTypedBuilddependencies1x1xplat))
+                                                    if (Project.Properties.Contains(fileTypedBuilddependenciesPlat))
 						                            {
-												        string fileTypedBuilddependenciesplatproerty = Project.Properties[fileTypedBuilddependencies1x1xplat];
-                                                        foreach(string filedepend in NantToVSTools.TrimAndSplit(Project.ExpandProperties(fileTypedBuilddependenciesplatproerty)))
+												        string fileTypedBuilddependenciesPlatProperty = Project.Properties[fileTypedBuilddependenciesPlat];
+                                                        foreach(string filedepend in NantToVSTools.TrimAndSplit(Project.ExpandProperties(fileTypedBuilddependenciesPlatProperty)))
                                                         {
                                                             if (pdefaultModulesAttributeText.StartsWith ("cross"))
                                                                 fileName = GetProjectFileName (dependsBuilddir, "runtime", dependProjectName, filedepend, true, dependsNode.Attributes ["type"]);
                                                             else
                                                                 fileName = GetProjectFileName (dependsBuilddir, "runtime", dependProjectName, filedepend, false, dependsNode.Attributes ["type"]);
 
-                                                            AddNewDependency(pi, fileName, dependmissing, dependProjectName);
+                                                            AddNewDependency(pi, fileName, dependFailOnMissing, dependProjectName);
                                                         }
                                                     }
                                                 } else {
@@ -1095,14 +1095,14 @@ namespace DRASANEX.nantToVSTools {
                                                                                    dependProjectName, false,
                                                                                    dependsNode.Attributes [
                                                                                        "type"]);
-                                                    AddNewDependency(pi,fileName,dependmissing,dependProjectName);
+                                                    AddNewDependency(pi,fileName,dependFailOnMissing,dependProjectName);
                                                 }
                                             }
                                         }
                                     }
 								} else {
 									dependsFileName = Project.ExpandProperties (dependsPathAttribute.InnerText);
-									AddNewDependency(pi,dependsFileName,dependmissing,"");
+									AddNewDependency(pi,dependsFileName,dependFailOnMissing,"");
 								}
 							}
 						}
@@ -1181,7 +1181,7 @@ namespace DRASANEX.nantToVSTools {
         // Adds a new ProjectInfo object to the solution
         protected ProjectInfo AddNewProjectInfo (string fileName, bool failOnMissing, string packageName)
         {
-			string csproj=fileName;
+			string projectFile=fileName;
 			// convert name of tools version, if exists
 			if (NantToVSTools.IsToolConfigBuild(this.Project.Properties["package.configs"]))
 			{
@@ -1190,14 +1190,14 @@ namespace DRASANEX.nantToVSTools {
 				{							
 					string filename = Path.GetFileNameWithoutExtension(fileName);
 					string basedir = Path.GetDirectoryName (fileName);
-					csproj = Path.Combine(basedir,filename+"-tools"+ext);
+					projectFile = Path.Combine(basedir,filename+"-tools"+ext);
 				}
 			}			
 			
-            if(! File.Exists(csproj))
+            if(! File.Exists(projectFile))
             {
                 if (failOnMissing)
-                    throw new BuildException("CSPROJ/VCPROJ file referenced in <slnmaker> is missing: " + csproj);
+                    throw new BuildException("CSPROJ/VCPROJ file referenced in <slnmaker> is missing: " + projectFile);
                 else
                     return null;
             }
@@ -1240,14 +1240,14 @@ namespace DRASANEX.nantToVSTools {
 			// Add each ProjectInfo to the ArrayList in the PackageToProjectInfo hashtable
 			if (PackageToProjectInfo.ContainsKey(packageName))
 			{
-				ArrayList array = (ArrayList)PackageToProjectInfo[packageName];
-				array.Add(projInfo);
+				ArrayList packageProjects = (ArrayList)PackageToProjectInfo[packageName];
+				packageProjects.Add(projInfo);
 			}
 			else
 			{
-				ArrayList array = new ArrayList();
-				array.Add(projInfo);
-				PackageToProjectInfo.Add(packageName,array);
+				ArrayList packageProjects = new ArrayList();
+				packageProjects.Add(projInfo);
+				PackageToProjectInfo.Add(packageName,packageProjects);
 			}
 			
             return projInfo;
@@ -1256,7 +1256,7 @@ namespace DRASANEX.nantToVSTools {
         // Adds a new dependency under a ProjectInfo object's data structure
         protected void AddNewDependency (ProjectInfo pi, string fileName, bool failOnMissing, string depProjectName)
         {
-			string csproj=fileName;
+			string projectFile=fileName;
 			// convert name of tools version, if exists
 			if (NantToVSTools.IsToolConfigBuild(this.Project.Properties["package.configs"]))
 			{
@@ -1265,11 +1265,11 @@ namespace DRASANEX.nantToVSTools {
 				{							
 					string filename = Path.GetFileNameWithoutExtension(fileName);
 					string basedir = Path.GetDirectoryName (fileName);
-					csproj = Path.Combine(basedir,filename+"-tools"+ext);
+					projectFile = Path.Combine(basedir,filename+"-tools"+ext);
 				}
 			}
 
-			if (File.Exists (csproj))
+			if (File.Exists (projectFile))
 			{
 				// Setup SCC information so all projects appear to be under SCC program control
 				string sccProvider;
@@ -1332,14 +1332,14 @@ namespace DRASANEX.nantToVSTools {
 			else	// Not a proj file?  Just ignore it, or throw an exception msg
 			{
 				if (failOnMissing)
-					throw new BuildException("CSPROJ/VCPROJ file referenced in <slnmaker> by " + pi.FileName + " is missing: " + csproj);
+					throw new BuildException("CSPROJ/VCPROJ file referenced in <slnmaker> by " + pi.FileName + " is missing: " + projectFile);
 			}
 		}
 		
 		protected bool GetFailOnMissingAttribute(XmlNode node,string elementName)  
 		{
 			XmlAttribute failOnMissingAttribute;
-			bool mFailOnMissingAttributeValue=true;
+			bool failOnMissing=true;
 			failOnMissingAttribute = node.Attributes ["failonmissing"];
 			if (failOnMissingAttribute != null)
 			{
@@ -1351,10 +1351,10 @@ namespace DRASANEX.nantToVSTools {
 				}
 				else
 				{
-					mFailOnMissingAttributeValue = failOnMissingText == "true";
+					failOnMissing = failOnMissingText == "true";
 				}
 			}
-			return mFailOnMissingAttributeValue;
+			return failOnMissing;
 		}
 
 
@@ -1386,24 +1386,24 @@ namespace DRASANEX.nantToVSTools {
                 projectGuid = "{" + projectGuid + "}";
             
             //Obtain the file name from ProjectInfo object.
-            string crossVcprojLocation = ((ProjectInfo)ProjectInfos[projectName]).SlnRelFilePath;
+            string slnRelFilePath = ((ProjectInfo)ProjectInfos[projectName]).SlnRelFilePath;
 
             //Tool builds need to generated dummy projects
             if(NantToVSTools.IsToolConfigBuild(this.Project.Properties["package.configs"]))
             {
-                string ext = Path.GetExtension(crossVcprojLocation);						
+                string ext = Path.GetExtension(slnRelFilePath);						
                 if ( ext == ".vcproj" || ext == ".csproj" )
                 {							
-                    string filename = Path.GetFileNameWithoutExtension(crossVcprojLocation);
-                    string basedir = Path.GetDirectoryName (crossVcprojLocation);
-                    crossVcprojLocation = Path.Combine(basedir,filename+"-tools"+ext);
+                    string filename = Path.GetFileNameWithoutExtension(slnRelFilePath);
+                    string basedir = Path.GetDirectoryName (slnRelFilePath);
+                    slnRelFilePath = Path.Combine(basedir,filename+"-tools"+ext);
                 }
             }
 
             string VSProjectTypeGUID = "";
             try
             {
-                VSProjectTypeGUID = NantToVSTools.GetVSProjectTypeGUID(crossVcprojLocation);
+                VSProjectTypeGUID = NantToVSTools.GetVSProjectTypeGUID(slnRelFilePath);
             }
             catch (BuildException be)
             {
@@ -1422,7 +1422,7 @@ namespace DRASANEX.nantToVSTools {
                 // convention that IsCSharp looks for
                 VSProjectTypeGUID = @"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
             }            
-            slnOut.WriteLine("Project(\"{0}\") = \"{1}\", \"{2}\", \"{3}\"", VSProjectTypeGUID, Path.GetFileNameWithoutExtension(crossVcprojLocation), CleanRelativePath(crossVcprojLocation), projectGuid);
+            slnOut.WriteLine("Project(\"{0}\") = \"{1}\", \"{2}\", \"{3}\"", VSProjectTypeGUID, Path.GetFileNameWithoutExtension(slnRelFilePath), CleanRelativePath(slnRelFilePath), projectGuid);
             
             if (((ProjectInfo)ProjectInfos[projectName]).Depends.Count > 0)
             {
@@ -1513,12 +1513,12 @@ namespace DRASANEX.nantToVSTools {
 			return true;
 		}
 		
-		protected void WriteUnitTestConfigurationFiles(string vsdmiName, string testrunconfigName)
+		protected void WriteUnitTestConfigurationFiles(string vsmdiName, string testrunconfigName)
 		{
-			string seedsdmifile = Path.Combine(Path.GetDirectoryName(Output), vsdmiName);
+			string vsmdiFile = Path.Combine(Path.GetDirectoryName(Output), vsmdiName);
 			string testrunconfigfile = Path.Combine(Path.GetDirectoryName(Output), testrunconfigName);
 			
-			string testrunconfigtemplate = 
+			string vsmdiTemplate = 
 				"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" +
 				"<TestLists xmlns=\"http://microsoft.com/schemas/VisualStudio/TeamTest/2006\">\r\n" +
 				"  <TestList name=\"Lists of Tests\" id=\"8c43106b-9dc1-4907-a29f-aa66a61bf5b6\">\r\n" +
@@ -1526,21 +1526,21 @@ namespace DRASANEX.nantToVSTools {
 				"  </TestList>\r\n" +
 				"</TestLists>\r\n";
 				
-			string testrunconfigtoken =
+			string testrunconfigContent =
 				"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" +
 				"<TestRunConfiguration name=\"Local Test Run\" id=\"18004645-256a-4e97-8af1-7f6b0a4fa907\" xmlns=\"http://microsoft.com/schemas/VisualStudio/TeamTest/2006\">\r\n" +
 				"   <Description>This is a default test run configuration for a local test run.</Description>\r\n" +
 				"   <TestTypeSpecific />\r\n" +
 				"</TestRunConfiguration>\r\n";
 			
-			using (StreamWriter sw = new StreamWriter(seedsdmifile))
+			using (StreamWriter sw = new StreamWriter(vsmdiFile))
 			{
-				sw.Write(testrunconfigtemplate, testrunconfigName.ToLower());
+				sw.Write(vsmdiTemplate, testrunconfigName.ToLower());
 			}
 			
 			using (StreamWriter sw = new StreamWriter(testrunconfigfile))
 			{
-				sw.Write(testrunconfigtoken);
+				sw.Write(testrunconfigContent);
 			}
 		}
 
@@ -1603,47 +1603,46 @@ namespace DRASANEX.nantToVSTools {
 			}
 			
 			// create solution folder projects
-			string vsdmikey = "{2150E333-8FDC-42A3-9474-1A3956D46DE8}";
+			string solutionFolderTypeGuid = "{2150E333-8FDC-42A3-9474-1A3956D46DE8}";
 			
             foreach (SolutionFolders.Folder solFolder in solutionFolders.Folders.Values)
             {
-                slnOut.WriteLine("Project(\"{0}\") = \"{1}\", \"{1}\", \"{2}\"",vsdmikey,solFolder.Name,solFolder.Guid);
+                slnOut.WriteLine("Project(\"{0}\") = \"{1}\", \"{1}\", \"{2}\"",solutionFolderTypeGuid,solFolder.Name,solFolder.Guid);
                 if(solFolder.files.Count>0)
                 {
                     slnOut.WriteLine("\tProjectSection(SolutionItems) = postProject");
                     foreach (string filename in solFolder.files)
                     {
-                        string filedep=filename;
-                        slnOut.WriteLine("\t\t{0} = {0}",filedep);
+                        slnOut.WriteLine("\t\t{0} = {0}",filename);
                     }
                     slnOut.WriteLine("\tEndProjectSection");
                 }
                 slnOut.WriteLine("EndProject");
             }
             // main content of slnfile(ie, config and project information)
-			string vsdmiFilename="";
+			string vsmdiFilename="";
 			string testrunconfigFilename="";
 			if (buildTestRunConfiguration)
 			{
-				vsdmiFilename = Path.GetFileNameWithoutExtension(Output) + ".vsmdi";
+				vsmdiFilename = Path.GetFileNameWithoutExtension(Output) + ".vsmdi";
 				testrunconfigFilename = "LocalTestRun.testrunconfig";
-				string slnFolderGuidKey = NantToVSTools.MakeGUIDfromString(vsdmiFilename+"UnitTests");
+				string slnFolderGuidKey = NantToVSTools.MakeGUIDfromString(vsmdiFilename+"UnitTests");
 		        
-				slnOut.WriteLine("Project(\"{0}\") = \"{1}\", \"{1}\", \"{2}\"",vsdmikey,"Solution Items",slnFolderGuidKey);
+				slnOut.WriteLine("Project(\"{0}\") = \"{1}\", \"{1}\", \"{2}\"",solutionFolderTypeGuid,"Solution Items",slnFolderGuidKey);
                 slnOut.WriteLine("	ProjectSection(SolutionItems) = postProject");
                 slnOut.WriteLine("		{0} = {0}", testrunconfigFilename);				
-                slnOut.WriteLine("		{0} = {0}", vsdmiFilename);
+                slnOut.WriteLine("		{0} = {0}", vsmdiFilename);
 				slnOut.WriteLine("	EndProjectSection");
                 slnOut.WriteLine("EndProject");
 				
-				WriteUnitTestConfigurationFiles(vsdmiFilename,testrunconfigFilename);
+				WriteUnitTestConfigurationFiles(vsmdiFilename,testrunconfigFilename);
 			}
 			slnOut.WriteLine("Global");
 			if (buildTestRunConfiguration)
 			{
                 //this must be after global keyword.
 				slnOut.WriteLine("	GlobalSection(TestCaseManagementSettings) = postSolution");
-                slnOut.WriteLine("		CategoryFile = {0}", vsdmiFilename);
+                slnOut.WriteLine("		CategoryFile = {0}", vsmdiFilename);
 				slnOut.WriteLine("	EndGlobalSection");
 			}
             
@@ -1809,7 +1808,7 @@ namespace DRASANEX.nantToVSTools {
 								remain = p.Value.ToString() + remain;
 								foreach (string pconfig in pConfigs.Keys)
 								{
-									if (pconfig.ToString().StartsWith(remain + "|"))
+									if (pconfig.StartsWith(remain + "|"))
 									{
 										if (Version == "7.1")
 											myConfig = pconfig;

@@ -162,11 +162,11 @@ namespace DRASANEX.nantToVSTools
             bool bCommonName = true;
             if (Inputs.FileItems.Count > 0)
             {
-                string names = Path.GetFileName(((FileItem)Inputs.FileItems[0]).FileName);
+                string firstName = Path.GetFileName(((FileItem)Inputs.FileItems[0]).FileName);
                 for (int i = 1; i < Inputs.FileItems.Count; i++)
                 {
                     string curName = Path.GetFileName(((FileItem)Inputs.FileItems[i]).FileName);
-                    if (string.Compare(names, curName, true) != 0)
+                    if (string.Compare(firstName, curName, true) != 0)
                     {
                         bCommonName = false;
                         break;
@@ -175,7 +175,7 @@ namespace DRASANEX.nantToVSTools
 
                 // All project files share the base name
                 if (bCommonName)
-                    return Path.GetFileNameWithoutExtension(names);
+                    return Path.GetFileNameWithoutExtension(firstName);
                 
                 // Throw exception, we don't which project name to use
                 else
@@ -399,15 +399,15 @@ namespace DRASANEX.nantToVSTools
 				// that not exist in the 'root project' directory.
 				if (bContainsScc)
 				{
-					string[] commonSccPath = new string[xmldocs.Count];
+					string[] sccPaths = new string[xmldocs.Count];
 
 					for (int i = 0; i < xmldocs.Count; i++)
 					{
-						commonSccPath[i] = Path.Combine(Path.GetDirectoryName((string)inputFilePaths[i]), ((XmlDocument)xmldocs[i]).DocumentElement.Attributes["SccLocalPath"].InnerText);
-						commonSccPath[i] = Path.GetFullPath(commonSccPath[i]);
+						sccPaths[i] = Path.Combine(Path.GetDirectoryName((string)inputFilePaths[i]), ((XmlDocument)xmldocs[i]).DocumentElement.Attributes["SccLocalPath"].InnerText);
+						sccPaths[i] = Path.GetFullPath(sccPaths[i]);
 					}
 
-					string commonBaseFolder = CalculateCommonBaseFolder(commonSccPath);
+					string commonBaseFolder = CalculateCommonBaseFolder(sccPaths);
 					string relativePath = NantToVSTools.GetRelativeFileName(commonBaseFolder, Path.GetDirectoryName(Output));
 
 					mergedAttributes["SccLocalPath"] = relativePath.TrimEnd('\\');
@@ -619,13 +619,13 @@ namespace DRASANEX.nantToVSTools
 					writer.WriteStartElement("Globals");
 				}
 
-                for (int configNum = 0; configNum < globalNodes.Count; configNum++)
+                for (int globalNum = 0; globalNum < globalNodes.Count; globalNum++)
 				{
-                    string configName = globalNodes[configNum].Attributes["Name"].InnerText;
-					if (detailedGlobals.Contains(configName) == false)
+                    string globalName = globalNodes[globalNum].Attributes["Name"].InnerText;
+					if (detailedGlobals.Contains(globalName) == false)
 					{
-						detailedGlobals.Add(configName, "");
-                        globalNodes[configNum].WriteTo(writer);
+						detailedGlobals.Add(globalName, "");
+                        globalNodes[globalNum].WriteTo(writer);
 					}
 				}
 			}
@@ -738,9 +738,9 @@ namespace DRASANEX.nantToVSTools
 
                     for (int configNum = 0; configNum < fileConfigurations.Count; configNum++)
                     {
-                        XmlAttribute minusAttrib = fileConfigurations[configNum].Attributes["ExcludedFromBuild"];
+                        XmlAttribute excludedAttrib = fileConfigurations[configNum].Attributes["ExcludedFromBuild"];
 
-                        if (minusAttrib != null && 0 == string.Compare(minusAttrib.InnerText, true.ToString(), true))
+                        if (excludedAttrib != null && 0 == string.Compare(excludedAttrib.InnerText, true.ToString(), true))
                         {
                             // find this configuration in the 'detailed' list of configurations for the current project
                             // 'curProjRoot'
@@ -850,19 +850,19 @@ namespace DRASANEX.nantToVSTools
 					writer.WriteStartElement("FileConfiguration");
 
 					// Get the config name out of the configList
-					int similarConfigs = 0;
+					int configOffset = 0;
 
 					for (int i = 0; i < configList.Count; ++i)
 					{
-						if (fileConfigNum < (similarConfigs + ((ArrayList)configList[i]).Count))
+						if (fileConfigNum < (configOffset + ((ArrayList)configList[i]).Count))
 						{
-							currentConfig = ((ArrayList)configList[i])[fileConfigNum - similarConfigs].ToString();
+							currentConfig = ((ArrayList)configList[i])[fileConfigNum - configOffset].ToString();
 							writer.WriteAttributeString("Name", currentConfig);
 							break;
 						}
 						else
 						{
-							similarConfigs += ((ArrayList)configList[i]).Count;
+							configOffset += ((ArrayList)configList[i]).Count;
 						}
 					}
 
@@ -1007,18 +1007,18 @@ namespace DRASANEX.nantToVSTools
 					// that can't be overridden in this file configuration...
 					string currentConfig = "";
 
-					int similarConfigs = 0;
+					int configOffset = 0;
 
 					for (int i = 0; i < configList.Count; ++i)
 					{
-						if (fileConfigNum < (similarConfigs + ((ArrayList)configList[i]).Count))
+						if (fileConfigNum < (configOffset + ((ArrayList)configList[i]).Count))
 						{
-							currentConfig = ((ArrayList)configList[i])[fileConfigNum - similarConfigs].ToString();
+							currentConfig = ((ArrayList)configList[i])[fileConfigNum - configOffset].ToString();
 							break;
 						}
 						else
 						{
-							similarConfigs += ((ArrayList)configList[i]).Count;
+							configOffset += ((ArrayList)configList[i]).Count;
 						}
 					}
 
@@ -1127,9 +1127,9 @@ namespace DRASANEX.nantToVSTools
 
 						if (string.Compare(normalizedFilePath, 0, commonRootPath, 0, normalizedFilePath.Length, true) != 0)
 						{
-							int commonness = normalizedFilePath.IndexOf('\\', commonRootPath.Length);
-							if (commonness >= 0)
-								uniqueFolderName = normalizedFilePath.Substring(commonRootPath.Length, commonness - commonRootPath.Length);
+							int nextSeparator = normalizedFilePath.IndexOf('\\', commonRootPath.Length);
+							if (nextSeparator >= 0)
+								uniqueFolderName = normalizedFilePath.Substring(commonRootPath.Length, nextSeparator - commonRootPath.Length);
 							else
 								uniqueFolderName = normalizedFilePath.Substring(commonRootPath.Length);
 						}
@@ -1178,12 +1178,12 @@ namespace DRASANEX.nantToVSTools
 						// Create new filters (if filters match we skip this)
 						while (0 != string.Compare(normalizedFilePath, 0, commonRootPath, 0, normalizedFilePath.Length, true))
 						{
-							int commonness = normalizedFilePath.IndexOf('\\', commonRootPath.Length);
+							int nextSeparator = normalizedFilePath.IndexOf('\\', commonRootPath.Length);
 
 							string uniqueFolderName;
 
-							if (commonness >= 0)
-								uniqueFolderName = normalizedFilePath.Substring(commonRootPath.Length, commonness - commonRootPath.Length);
+							if (nextSeparator >= 0)
+								uniqueFolderName = normalizedFilePath.Substring(commonRootPath.Length, nextSeparator - commonRootPath.Length);
 							else
 								uniqueFolderName = normalizedFilePath.Substring(commonRootPath.Length);
 
@@ -1254,7 +1254,7 @@ namespace DRASANEX.nantToVSTools
             if (Regex.IsMatch(toolVersion, @"\d+\.\d+\.(.*)"))
             {
                 // ok, version seems correct - e.g. 1.7.24 or 1.8.dev etc.
-                useWorkaround = CompareVersions("1.7", toolVersion, ComparisionFlag.GREATER);
+                useWorkaround = CompareVersions("1.7", toolVersion, ComparisonFlag.GREATER);
             }
             else
             {
@@ -1363,7 +1363,7 @@ namespace DRASANEX.nantToVSTools
             return bResult;
 		}
 
-        private bool CompareVersions(string leftOp, string rightOp, ComparisionFlag flag)
+        private bool CompareVersions(string leftOp, string rightOp, ComparisonFlag flag)
         { 
             string[] leftOpFragments = leftOp.Split('.');
             string[] rightOpFragments = rightOp.Split('.');
@@ -1372,12 +1372,12 @@ namespace DRASANEX.nantToVSTools
             {
                 switch (flag)
                 {
-                    case ComparisionFlag.EQUAL:
+                    case ComparisonFlag.EQUAL:
                         if (int.Parse(leftOpFragments[i]) != int.Parse(rightOpFragments[i]))
                             return false;
                         break;
 
-                    case ComparisionFlag.GREATER:
+                    case ComparisonFlag.GREATER:
                         // left operand must be greater in every fragment than right operand
                         if (int.Parse(leftOpFragments[i]) < int.Parse(rightOpFragments[i]))
                             return false;
@@ -1393,7 +1393,7 @@ namespace DRASANEX.nantToVSTools
                         }
                         break;
 
-                    case ComparisionFlag.GREATER_OR_EQUAL:
+                    case ComparisonFlag.GREATER_OR_EQUAL:
                         if (int.Parse(leftOpFragments[i]) < int.Parse(rightOpFragments[i]))
                             return false;
                         if (int.Parse(leftOpFragments[i]) > int.Parse(rightOpFragments[i]))
@@ -1411,13 +1411,13 @@ namespace DRASANEX.nantToVSTools
 			for (int i = 0; i < refs.Count; ++i)
 			{
 				string guid = refs.Item(i).Attributes["ReferencedProjectIdentifier"].InnerText;
-				string referencedProjectIdentifier = refs.Item(i).Attributes["RelativePathToProject"].InnerText;
-                string referencekey = referencedProjectIdentifier;
-                if (!Path.IsPathRooted(referencedProjectIdentifier))
+				string relativePathToProject = refs.Item(i).Attributes["RelativePathToProject"].InnerText;
+                string referencekey = relativePathToProject;
+                if (!Path.IsPathRooted(relativePathToProject))
                 {
-                    referencekey = Path.GetFullPath(Normalize(Path.Combine(curProjRoot, referencedProjectIdentifier)) );
+                    referencekey = Path.GetFullPath(Normalize(Path.Combine(curProjRoot, relativePathToProject)) );
                     if (!File.Exists(referencekey))
-                        referencekey = referencedProjectIdentifier;
+                        referencekey = relativePathToProject;
                 }
                 
 				bool copyLocal = false;
@@ -1429,7 +1429,7 @@ namespace DRASANEX.nantToVSTools
 					if (copyLocalLowercase == "true")
 						copyLocal = true;
 					else if (copyLocalLowercase != "false")
-						CloseFileAndThrowError(null, "CopyLocal must be true or false for reference " + referencedProjectIdentifier);
+						CloseFileAndThrowError(null, "CopyLocal must be true or false for reference " + relativePathToProject);
 				}
 
                 if (existingRefs[referencekey] == null)
@@ -1534,14 +1534,14 @@ namespace DRASANEX.nantToVSTools
                     Match picker = Regex.Match(referencedProjectIdentifier, @"(.+)({.+})");
                     if (picker.Success)
                     {
-                        string copied = picker.Groups[1].ToString();
+                        string copyLocalText = picker.Groups[1].ToString();
                         string id = picker.Groups[2].ToString();
 
                         if (writtenRefs.Contains(id) == false)
                         {
                             writer.WriteStartElement("ProjectReference");
                             writer.WriteAttributeString("ReferencedProjectIdentifier", id );
-                            writer.WriteAttributeString("CopyLocal", copied);
+                            writer.WriteAttributeString("CopyLocal", copyLocalText);
                             writer.WriteAttributeString("RelativePathToProject", currentReference);
                             writer.WriteEndElement();
 
@@ -1625,9 +1625,9 @@ namespace DRASANEX.nantToVSTools
 
             foreach (XmlNode file in files )
             {
-                string absRelPath = file.Attributes["RelativePath"].InnerText;
-                if (toolFiles[absRelPath] == null)
-                    toolFiles.Add(absRelPath, "");
+                string relPath = file.Attributes["RelativePath"].InnerText;
+                if (toolFiles[relPath] == null)
+                    toolFiles.Add(relPath, "");
             }
 		}
 
@@ -1666,7 +1666,7 @@ namespace DRASANEX.nantToVSTools
 			{
 				if (xmlNode.Attributes[(string)atts.Key] != null && xmlNode.Attributes[(string)atts.Key].InnerText != (string)atts.Value)
 				{
-					badAtts.Add((string)atts.Key);
+					badAtts.Add(atts.Key);
 				}
 			}
 
@@ -1817,6 +1817,6 @@ namespace DRASANEX.nantToVSTools
             return front;
         }
 
-        private enum ComparisionFlag { EQUAL, GREATER, GREATER_OR_EQUAL };
+        private enum ComparisonFlag { EQUAL, GREATER, GREATER_OR_EQUAL };
 	}
 }

@@ -566,9 +566,7 @@ namespace DRASANEX.nantToVSTools
 
                     foreach (switchInfo info in parseDirectives)
                     {
-                        Regex parse = info.Switch;
-
-                        Match match = parse.Match(switches[i]);
+                        Match match = info.Switch.Match(switches[i]);
                         if(match.Success)
                         {
                             if(info.XMLName.Length == 0)
@@ -624,7 +622,7 @@ namespace DRASANEX.nantToVSTools
                                         groupValues.SetValue(match.Groups[j].ToString(), j);
                                         break;
                                     case "int":
-                                        groupValues.SetValue((Int32)Int32.Parse(match.Groups[j].ToString()), j);
+                                        groupValues.SetValue(Int32.Parse(match.Groups[j].ToString()), j);
                                         break;
                                     case "hex":
                                         {
@@ -814,9 +812,9 @@ namespace DRASANEX.nantToVSTools
                 }
                 else if (mDeploymentFiles != null)
                 {
-                    Regex spaceRegularExpress = new Regex(@"\s+");
+                    Regex spaceRegularExpression = new Regex(@"\s+");
                     mDeploymentFiles = mDeploymentFiles.Replace('/', '\\').Trim();
-                    mDeploymentFiles = spaceRegularExpress.Replace(mDeploymentFiles, @";");
+                    mDeploymentFiles = spaceRegularExpression.Replace(mDeploymentFiles, @";");
                     writer.WriteAttributeString("DeploymentFiles", mDeploymentFiles);
                 }
             }
@@ -862,8 +860,7 @@ namespace DRASANEX.nantToVSTools
                     if (index != -1)
                     {
                         removed = true;
-                        string x = _ccoptions.Substring(0, index);
-                        _ccoptions = x + _ccoptions.Substring(index+stringsToDump[i].Length, _ccoptions.Length-(index+stringsToDump[i].Length));
+                        _ccoptions = _ccoptions.Substring(0, index) + _ccoptions.Substring(index+stringsToDump[i].Length, _ccoptions.Length-(index+stringsToDump[i].Length));
                     }
                 }
             }
@@ -1125,22 +1122,22 @@ namespace DRASANEX.nantToVSTools
 
         private void WriteReferences(XmlTextWriter writer, FileSet refFileSet, bool copyLocal)
 		{
-			string driveSep = "\"\n\r ";
+			string filenameTrimChars = "\"\n\r ";
 
             //relative path
 			string projRoot = Path.GetFullPath(this.ProjectRoot);
             string[] projRootPath = projRoot.Split('\\');
 			
             //Write out assembly references for references build set.
-            ArrayList projectReferencesDict = new ArrayList();
+            ArrayList projectReferencePackages = new ArrayList();
             foreach(DictionaryEntry orDict in _projectreferences.Options)
             {
                 Match orMatch = Regex.Match((string)orDict.Key, @"(.+) (.+)");
                 string orName = orMatch.Groups[1].ToString();
                 string orPackage = orMatch.Groups[2].ToString();
-                if(projectReferencesDict.Contains(orPackage) == false)
+                if(projectReferencePackages.Contains(orPackage) == false)
                 {
-                    projectReferencesDict.Add(orPackage);
+                    projectReferencePackages.Add(orPackage);
                 }
             }
             foreach(DictionaryEntry orDict in _copylocalprojectreferences.Options)
@@ -1148,16 +1145,16 @@ namespace DRASANEX.nantToVSTools
                 Match orMatch = Regex.Match((string)orDict.Key, @"(.+) (.+)");
                 string orName = orMatch.Groups[1].ToString();
                 string orPackage = orMatch.Groups[2].ToString();
-                if(projectReferencesDict.Contains(orPackage) == false)
+                if(projectReferencePackages.Contains(orPackage) == false)
                 {
-                    projectReferencesDict.Add(orPackage);
+                    projectReferencePackages.Add(orPackage);
                 }
             }
             
-			string[] supressLocal = new String[0];
+			string[] suppressedModules = new String[0];
 			if(Project.Properties.Contains("runtime.supressedBuildModules"))
 			{
-				supressLocal = Project.Properties["runtime.supressedBuildModules"].Split(' ');
+				suppressedModules = Project.Properties["runtime.supressedBuildModules"].Split(' ');
 			}
 
             foreach (FileItem fileItem in refFileSet.FileItems)
@@ -1176,7 +1173,7 @@ namespace DRASANEX.nantToVSTools
                 {
                     if (doWrite)
                     {
-                        filename = filename.Trim(driveSep.ToCharArray());
+                        filename = filename.Trim(filenameTrimChars.ToCharArray());
 
                         // If they're on the same drive letter, make the path relative
                         if (Path.GetFullPath(filename).ToLower().Substring(0, 1) ==
@@ -1205,7 +1202,7 @@ namespace DRASANEX.nantToVSTools
                 }
 					bool doAdd = true;
 					string assyName = Path.GetFileNameWithoutExtension(filename);
-					foreach(string r in projectReferencesDict)
+					foreach(string r in projectReferencePackages)
 					{
 						if (Project.Properties.Contains(r + ".runtime.buildmodules.all") && SlnMaker.ListContainsString(Project.Properties[r + ".runtime.buildmodules.all"], assyName))
 						{
@@ -1213,7 +1210,7 @@ namespace DRASANEX.nantToVSTools
 							break;
 						}
 					}
-					if (doAdd && Array.IndexOf(supressLocal, assyName) == -1)
+					if (doAdd && Array.IndexOf(suppressedModules, assyName) == -1)
 					{
 	                writer.WriteStartElement("AssemblyReference");
 	                writer.WriteAttributeString("RelativePath", filename);
@@ -1612,8 +1609,7 @@ namespace DRASANEX.nantToVSTools
         private string CalculateIntermediateDirectory(string commonRoot, string sourceDirectory)
         {
             // Assumes that sourceDirectory always starts with commonRoot
-            string res = this.CCIntermediatePath + @"\" + sourceDirectory.Substring(commonRoot.Length);
-            return res;
+            return this.CCIntermediatePath + @"\" + sourceDirectory.Substring(commonRoot.Length);
         }
 
         private void WriteFileList(XmlTextWriter writer, Hashtable files, Hashtable commonRootsHash,
@@ -1653,7 +1649,7 @@ namespace DRASANEX.nantToVSTools
             }
 
             Hashtable caseInsensitiveSubFolderFilters = CollectionsUtil.CreateCaseInsensitiveHashtable();
-            Hashtable caseInsensitiveSubFolderFilterCount = CollectionsUtil.CreateCaseInsensitiveHashtable();
+            Hashtable caseInsensitiveSeenSubFolders = CollectionsUtil.CreateCaseInsensitiveHashtable();
 
             foreach(DictionaryEntry rootEntry in commonRootsHash)
             {
@@ -1686,7 +1682,7 @@ namespace DRASANEX.nantToVSTools
                         if(string.IsNullOrEmpty(subFolder) == false)
                         {
                             caseInsensitiveSubFolders[subFolder] = root;
-                            if(caseInsensitiveSubFolderFilterCount.ContainsKey(subFolder) == true)
+                            if(caseInsensitiveSeenSubFolders.ContainsKey(subFolder) == true)
                             {
                                 caseInsensitiveSubFolderFilters[subFolder] = root;
                             }
@@ -1696,7 +1692,7 @@ namespace DRASANEX.nantToVSTools
 
                 foreach(string key in caseInsensitiveSubFolders.Keys)
                 {
-                    caseInsensitiveSubFolderFilterCount[key] = root;
+                    caseInsensitiveSeenSubFolders[key] = root;
                 }
             }
 
@@ -1781,8 +1777,8 @@ namespace DRASANEX.nantToVSTools
 
         protected string CleanString(string dirtyString, bool qmarkEnclosed, bool semicolonDelim, bool trimQmarks, bool trimDuplicates, string addPrefixString)
         {
-            char[] ampersandCleanTrimChars = new char[7] {'\n','\r', '\t', ' ', ';', '"', '"'};
-            char[] ampersandCleanOnly = new char[5] {'\n','\r', '\t', ' ', ';'};
+            char[] trimCharsWithQuotes = new char[7] {'\n','\r', '\t', ' ', ';', '"', '"'};
+            char[] trimChars = new char[5] {'\n','\r', '\t', ' ', ';'};
                 
             string buffer = string.Empty;
 
@@ -1794,11 +1790,11 @@ namespace DRASANEX.nantToVSTools
             {
                 if(trimQmarks == true)
                 {
-                    strArr[i] = strArr[i].Trim(ampersandCleanTrimChars);
+                    strArr[i] = strArr[i].Trim(trimCharsWithQuotes);
                 }
                 else
                 {
-                    strArr[i] = strArr[i].Trim(ampersandCleanOnly);
+                    strArr[i] = strArr[i].Trim(trimChars);
                 }
                 if(strArr[i].Length == 0)
                 {
@@ -2456,7 +2452,7 @@ namespace DRASANEX.nantToVSTools
                     }
 
                     string configPlatform = GetConfigPlatform(ConfigName);
-                    string ps3WorkingDir = "";
+                    string ps3HttpUrl = "";
 
                     vcprojUserWriter.WriteStartDocument();
                     vcprojUserWriter.WriteStartElement("VisualStudioUserFile");
@@ -2506,9 +2502,9 @@ namespace DRASANEX.nantToVSTools
 
                             foreach (string workingDirStruct in workingDirStructs)
                             {
-                                ps3WorkingDir += @"?" + workingDirStruct + "\r";
+                                ps3HttpUrl += @"?" + workingDirStruct + "\r";
                             }
-                            ps3WorkingDir = ps3WorkingDir.Trim();
+                            ps3HttpUrl = ps3HttpUrl.Trim();
                         }
                         else
                         {
@@ -2530,9 +2526,9 @@ namespace DRASANEX.nantToVSTools
 
                             foreach (string commandArgStruct in commandArgStructs)
                             {
-                                ps3WorkingDir = @"?" + commandArgStruct + "\r" + ps3WorkingDir;
+                                ps3HttpUrl = @"?" + commandArgStruct + "\r" + ps3HttpUrl;
                             }
-                            ps3WorkingDir = ps3WorkingDir.Trim();
+                            ps3HttpUrl = ps3HttpUrl.Trim();
                         }
                         else
                         {
@@ -2554,9 +2550,9 @@ namespace DRASANEX.nantToVSTools
                     }
 
                     // write additional PS3 settings
-                    if (ps3WorkingDir != string.Empty)
+                    if (ps3HttpUrl != string.Empty)
                     {
-                        vcprojUserWriter.WriteAttributeString("HttpUrl", ps3WorkingDir);
+                        vcprojUserWriter.WriteAttributeString("HttpUrl", ps3HttpUrl);
                     }
 
                     vcprojUserWriter.WriteEndElement();

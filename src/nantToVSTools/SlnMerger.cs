@@ -96,15 +96,15 @@ public class SlnMerger : Task {
                             return false;
 						}
 				
-						string fileStem = "";
+						string rwconfigVersion = "";
 						string packageName = Path.GetFileNameWithoutExtension(item.FullPath);
                         if (project.Properties.Contains(packageName + ".is-using-rwconfig1x")) {
-                            fileStem = "1.x";
+                            rwconfigVersion = "1.x";
                         } else {
-                            fileStem = "2";
+                            rwconfigVersion = "2";
                         }
 
-						SolutionFiles[id] = ASolutionFile.CreateInstance(version, item.FullPath, fileStem);
+						SolutionFiles[id] = ASolutionFile.CreateInstance(version, item.FullPath, rwconfigVersion);
 						
                         if (SolutionFiles[id] == null) {
                             Console.WriteLine("Error: solution version {0} can not be recognized!", version);

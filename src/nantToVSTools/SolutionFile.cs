@@ -154,11 +154,11 @@ namespace DRASANEX.nantToVSTools
             public void WriteProject(StreamWriter sw, string slnPath)
             {
                 string referencePath = Path.GetDirectoryName(slnPath);
-                string vsmdiFileName = Path.GetFileName(slnPath); 
+                string slnFileName = Path.GetFileName(slnPath); 
                 
                 if(this.projGuid != "" && this.name != "")
                 {
-                    sw.WriteLine("Project(\"{2150E333-8FDC-42A3-9474-1A3956D46DE8}\") = \"" +
+                    sw.WriteLine("Project(\"" + projTypeGuid + "\") = \"" +
                         this.name + "\", \"" + this.name + "\", \"{" + this.projGuid + "}\"");
 
                     if(this.filePath.Count > 0)
@@ -171,7 +171,7 @@ namespace DRASANEX.nantToVSTools
                             
                             if(!string.IsNullOrEmpty(extension) && extension.Equals(".vsmdi"))
                             {
-                                tempFileName = Path.ChangeExtension(vsmdiFileName, "vsmdi");
+                                tempFileName = Path.ChangeExtension(slnFileName, "vsmdi");
                             }
                             else if(!string.IsNullOrEmpty(extension) && extension.Equals(".testrunconfig"))
                             {
@@ -291,7 +291,7 @@ namespace DRASANEX.nantToVSTools
         /// <returns>A sorted collection</returns>
         protected static ArrayList SortCollection(ICollection collection)
         {
-            ArrayList tmp = new ArrayList();
+            ArrayList sorted = new ArrayList();
             ArrayList hashcodeList = new ArrayList();
             Hashtable hashcodeMapping = new Hashtable();
 
@@ -306,10 +306,10 @@ namespace DRASANEX.nantToVSTools
 
             foreach(int hash in hashcodeList)
             {
-                tmp.Add(hashcodeMapping[hash]);
+                sorted.Add(hashcodeMapping[hash]);
             }
 
-            return tmp;
+            return sorted;
         }
 
         /// <summary>
@@ -352,9 +352,9 @@ namespace DRASANEX.nantToVSTools
         /// </summary>
         /// <param name="currentSlnPath">The current location of the solution file containing the relative path</param>
         /// <param name="currentFileNamePath">The relative path against currentSlnPath</param>
-        /// <param name="dbSlashSeperator">true if directory seperator should be repeated</param>
+        /// <param name="doubleSlashSeparator">true if directory separator should be repeated</param>
         /// <returns>The path relative to the final location of solution file</returns>
-        protected string GetRelativePathAgainstFinalSolutionPath(string currentSlnPath, string currentFileNamePath, bool dbSlashSeperator)
+        protected string GetRelativePathAgainstFinalSolutionPath(string currentSlnPath, string currentFileNamePath, bool doubleSlashSeparator)
         {
              // some older platform C# formats indicate backslashes twice
             currentFileNamePath = currentFileNamePath.Replace(@"\\", Path.DirectorySeparatorChar.ToString());
@@ -385,7 +385,7 @@ namespace DRASANEX.nantToVSTools
                 relativePath = "." + Path.DirectorySeparatorChar.ToString() + relativePath;
             }
 
-            if(dbSlashSeperator)
+            if(doubleSlashSeparator)
             {
                 relativePath = relativePath.Replace(Path.DirectorySeparatorChar.ToString(),
                                 Path.DirectorySeparatorChar.ToString() + Path.DirectorySeparatorChar.ToString());

@@ -27,7 +27,7 @@ namespace DRASANEX.nantToVSTools
         public override void RegisterMemberFuncs()
         {
             parse = new ParsingFuncs(this.ParseProjectSections);
-            parse += new ParsingFuncs(this.ParseSourceCodeControSection);
+            parse += new ParsingFuncs(this.ParseSourceCodeControlSection);
             parse += new ParsingFuncs(this.ParseSolutionConfigSection);
             parse += new ParsingFuncs(this.ParseProjectConfigSection);
 
@@ -184,17 +184,13 @@ namespace DRASANEX.nantToVSTools
             fileString = Regex.Replace(fileString, projectPattern, "");
         }
 
-        private void ParseSourceCodeControSection(ref string fileString)
+        private void ParseSourceCodeControlSection(ref string fileString)
         {
             Match match = Regex.Match(fileString, @"GlobalSection\(SourceCodeControl\)\s*=\s*preSolution[\s|\n|\t|\r\n]*"+
 				@"(([^\n=]*\s*=\s*[^\n=]*[\s|\n|\t|\r\n]*)*)[\s|\n|\t|\r\n]*EndGlobalSection");
 
             if (match.Success)
             {
-                string newSec = match.Groups[1].ToString().Trim();
-
-                newSec = Regex.Replace(newSec, @"SccNumberOfProjects\s*=\s*[^\n]*", "");
-
                 MatchCollection mc = Regex.Matches(match.Groups[1].ToString().Trim(),
 					@"SccProjectUniqueName\d+\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*"+
 					@"SccProjectName\d+\s*=\s*([^\n=]*)[\s|\n|\t|\r\n]*"+

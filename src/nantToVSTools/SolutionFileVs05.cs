@@ -29,7 +29,7 @@ namespace DRASANEX.nantToVSTools {
             parse = new ASolutionFile.ParsingFuncs(ParseSolutionItems);
 
             parse += new ASolutionFile.ParsingFuncs(ParseProjectSections);
-            parse += new ASolutionFile.ParsingFuncs(ParseSourceCodeControSection);
+            parse += new ASolutionFile.ParsingFuncs(ParseSourceCodeControlSection);
             parse += new ASolutionFile.ParsingFuncs(ParseSolutionConfigSection);
             parse += new ASolutionFile.ParsingFuncs(ParseProjectConfigSection);
             parse += new ASolutionFile.ParsingFuncs(ParseNestedFolders);
@@ -72,10 +72,10 @@ namespace DRASANEX.nantToVSTools {
         void WriteProjectConfigList(StreamWriter sw) {
             sw.WriteLine("\tGlobalSection(ProjectConfigurationPlatforms) = postSolution");
             /* The following hash table is used to keep track of the projects handled to avoid repeatition */
-            Hashtable unfinishedBuildableConfigs = new Hashtable();
+            Hashtable handledProjConfigs = new Hashtable();
 
             foreach (string key in sortedProjConfigListKeys) {
-                if (!unfinishedBuildableConfigs.Contains(key)) {
+                if (!handledProjConfigs.Contains(key)) {
                     Match projGuidMatch = Regex.Match(key, @"^{([^\n=]*)}\.([^\.]*)$");
                     string projGuid = "";
                     if (projGuidMatch.Success) {
@@ -154,7 +154,7 @@ namespace DRASANEX.nantToVSTools {
                             }
                         }
 
-                        unfinishedBuildableConfigs.Add("{" + projGuid + "}." + slnConfig, "");
+                        handledProjConfigs.Add("{" + projGuid + "}." + slnConfig, "");
                     }
                     projSection.buildableConfigsCompleted = true;
                     slnProjList[projGuid] = projSection;
@@ -316,12 +316,12 @@ namespace DRASANEX.nantToVSTools {
             string testCaseMgtSection = @"GlobalSection\(TestCaseManagementSettings\)\s*=\s*postSolution[\s|\n|\t|\r\n]*(([^\n=]*\s*=\s*[^\n=]*[\s|\n|\t|\r\n]*)*)[\s|\n|\t|\r\n]*EndGlobalSection";
             Match match = Regex.Match(fileString, testCaseMgtSection);
             if (match.Success) {
-                string test = match.Groups[1].ToString().Trim();
-                test = Regex.Replace(test, "CategoryFile\\s*=", "");
-                test = test.Trim(new char[] {'\t',' ','\n','\r'});
-                if (!ASolutionFile.unitTestSectionList.Contains(test)) {
-                    string path = Path.Combine(Path.GetDirectoryName(slnPath), test);
-                    ASolutionFile.unitTestSectionList.Add(test, path);
+                string categoryFile = match.Groups[1].ToString().Trim();
+                categoryFile = Regex.Replace(categoryFile, "CategoryFile\\s*=", "");
+                categoryFile = categoryFile.Trim(new char[] {'\t',' ','\n','\r'});
+                if (!ASolutionFile.unitTestSectionList.Contains(categoryFile)) {
+                    string path = Path.Combine(Path.GetDirectoryName(slnPath), categoryFile);
+                    ASolutionFile.unitTestSectionList.Add(categoryFile, path);
                 }
             }
             fileString = Regex.Replace(fileString, testCaseMgtSection, "");
@@ -336,19 +336,19 @@ namespace DRASANEX.nantToVSTools {
                 solItem.name = matches[i].Groups[1].ToString();
                 MatchCollection solItemFiles = Regex.Matches(matches[i].Groups[5].ToString().Trim(new char[]{' ', '\n', '\r', '\t'}), @"([^=\n\r\t]+)=([^=\n\r\t]+)");
                 for(int j=0;j<solItemFiles.Count;j++){
-                    string fisrt = solItemFiles[j].Groups[1].ToString().Trim(new char[]{' ', '\n', '\r', '\t'});
+                    string first = solItemFiles[j].Groups[1].ToString().Trim(new char[]{' ', '\n', '\r', '\t'});
                     string second = solItemFiles[j].Groups[2].ToString().Trim(new char[]{' ', '\n', '\r', '\t'});
-                    if (!fisrt.Equals(second)) {
+                    if (!first.Equals(second)) {
                         //something is wrong either bad solution file or parser error
                         string err = string.Format("ERROR: Unit Test Solution item invalid: {0}", matches[i].Groups[2]);
                         Console.WriteLine(err);
                     }
-                    string fileExtension = Path.GetExtension(fisrt);
-                    string sourceFilePath = fisrt;
+                    string fileExtension = Path.GetExtension(first);
+                    string sourceFilePath = first;
                     if (!string.IsNullOrEmpty(fileExtension)) {
                         if (fileExtension.Equals(".vsmdi") || fileExtension.Equals(".testrunconfig")) {//only changing path for certain files for now
                             if (!Path.IsPathRooted(sourceFilePath)) {//if the path is not full path. full path is because of earlier change
-                                sourceFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(slnPath),fisrt));
+                                sourceFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(slnPath),first));
                             }
                         }
                     }
@@ -370,8 +370,8 @@ namespace DRASANEX.nantToVSTools {
             fileString = Regex.Replace(fileString, solItemPattern, "");
         }
         void ParseProjectSections(ref string fileString) {
-            string projPatten = @"Project\(""{([^}]*)}""\)\s*=\s*""([^""]+)"",\s*""([^""]+)"",\s*""{([^""]+)}""[\s|\n|\t|\r\n]*(ProjectSection\(ProjectDependencies\)\s*=\s*postProject[\s|\n|\t|\r\n]*(({([^}=]+)}\s*=\s*{([^}=]+)}[\s|\n|\t|\r\n]*)*)[\s|\n|\t|\r\n]*EndProjectSection)?[\s|\n|\t|\r\n]*EndProject";
-            MatchCollection matches = Regex.Matches(fileString, projPatten);
+            string projPattern = @"Project\(""{([^}]*)}""\)\s*=\s*""([^""]+)"",\s*""([^""]+)"",\s*""{([^""]+)}""[\s|\n|\t|\r\n]*(ProjectSection\(ProjectDependencies\)\s*=\s*postProject[\s|\n|\t|\r\n]*(({([^}=]+)}\s*=\s*{([^}=]+)}[\s|\n|\t|\r\n]*)*)[\s|\n|\t|\r\n]*EndProjectSection)?[\s|\n|\t|\r\n]*EndProject";
+            MatchCollection matches = Regex.Matches(fileString, projPattern);
 
             for (int i = 0; i < matches.Count; i++) {
                 ProjectSection projSection = default(ProjectSection);
@@ -414,15 +414,13 @@ namespace DRASANEX.nantToVSTools {
                     }
                 }
             }
-            fileString = Regex.Replace(fileString, projPatten, "");
+            fileString = Regex.Replace(fileString, projPattern, "");
         }
-        void ParseSourceCodeControSection(ref string fileString) {
+        void ParseSourceCodeControlSection(ref string fileString) {
             string srcControlSection = @"GlobalSection\(SourceCodeControl\)\s*=\s*preSolution[\s|\n|\t|\r\n]*(([^\n=]*\s*=\s*[^\n=]*[\s|\n|\t|\r\n]*)*)[\s|\n|\t|\r\n]*EndGlobalSection";
 
             Match match = Regex.Match(fileString, srcControlSection);
             if (match.Success) {
-                string test = match.Groups[1].ToString().Trim();
-                test = Regex.Replace(test, "SccNumberOfProjects\\s*=\\s*[^\n]*", "");
 
                 MatchCollection projs = Regex.Matches(match.Groups[1].ToString().Trim(), "SccProjectUniqueName\\d+\\s*=\\s*([^\n=]*)[\\s|\n|\t|\r\n]*SccProjectName\\d+\\s*=\\s*([^\n=]*)[\\s|\n|\t|\r\n]*SccLocalPath\\d+\\s*=\\s*([^\n=]*)[\\s|\n|\t|\r\n]*SccProvider\\d+\\s*=\\s*([^\n=]*)[\\s|\n|\t|\r\n]*(CanCheckoutShared\\s*=\\s*([^\n=]*)[\\s|\n|\t|\r\n]*)?SccProjectFilePathRelativizedFromConnection\\d+\\s*=\\s*([^\n=]*)[\\s|\n|\t|\r\n]*");
                 for (int i = 0; i < projs.Count; i++) {
@@ -502,8 +500,8 @@ namespace DRASANEX.nantToVSTools {
                                 string previousPackageName = Path.GetFileNameWithoutExtension(rwconfigFilePrevious);
                                 msg = string.Format("\n\nError: Conflicting active configurations were found for project '{0}' in \n{1} and \n{2}. \n\nProbable reason: {1} was generated by the old rwconfig1.x target 'generate-sln-all'. \n\nPlease update your '{3}' package to use a version which supports rwconfig-2.x or email Framework Users for help!", projName , rwconfigFilePrevious, slnPath,previousPackageName);
                             } else if (rwcfgVersion == "1.x") {
-                                string prPackageName = Path.GetFileNameWithoutExtension(slnPath);
-                                msg = string.Format("\n\nError: Conflicting active configurations were found for project '{0}' in \n{1} and \n{2}. \n\nProbable reason: {2} was generated by the old rwconfig1.x target 'generate-sln-all'. \n\nPlease update your '{3}' package to use a version which supports rwconfig-2.x or email Framework Users for help!", projName , rwconfigFilePrevious, slnPath,prPackageName);
+                                string currentPackageName = Path.GetFileNameWithoutExtension(slnPath);
+                                msg = string.Format("\n\nError: Conflicting active configurations were found for project '{0}' in \n{1} and \n{2}. \n\nProbable reason: {2} was generated by the old rwconfig1.x target 'generate-sln-all'. \n\nPlease update your '{3}' package to use a version which supports rwconfig-2.x or email Framework Users for help!", projName , rwconfigFilePrevious, slnPath,currentPackageName);
                             }
                             throw new BuildException(msg);
                         }

@@ -846,10 +846,6 @@ namespace DRASANEX.nantToVSTools
             writer.WriteAttributeString("Value", "");
             writer.WriteEndElement();
             
-            string[] stringsToDump = new string[2] {
-                       "-o \"%objectfile%\"",
-                       "-c \"%sourcefile%\""};
-
             bool removed = true;
             while (removed == true)
             {
@@ -1133,7 +1129,6 @@ namespace DRASANEX.nantToVSTools
             foreach(DictionaryEntry orDict in _projectreferences.Options)
             {
                 Match orMatch = Regex.Match((string)orDict.Key, @"(.+) (.+)");
-                string orName = orMatch.Groups[1].ToString();
                 string orPackage = orMatch.Groups[2].ToString();
                 if(projectReferencePackages.Contains(orPackage) == false)
                 {
@@ -1143,7 +1138,6 @@ namespace DRASANEX.nantToVSTools
             foreach(DictionaryEntry orDict in _copylocalprojectreferences.Options)
             {
                 Match orMatch = Regex.Match((string)orDict.Key, @"(.+) (.+)");
-                string orName = orMatch.Groups[1].ToString();
                 string orPackage = orMatch.Groups[2].ToString();
                 if(projectReferencePackages.Contains(orPackage) == false)
                 {

@@ -102,6 +102,11 @@ namespace DRASANEX.nantToVSTools.Tests
             "<property name=\"runtime.app.buildtype\" value=\"Program\"/><property name=\"runtime.ghost.runtime.moduledependencies\" value=\"app\"/>",
             "<project group=\"runtime\" failonmissing=\"false\"/>",
             "\"app\", \"app.vcproj\", \"{22222222-2222-2222-2222-222222222222}\"\nEndProject")]
+        [InlineData("", "<project name=\"game\" modules=\"ghost app engine\" failonmissing=\"false\"><depends name=\"corelib\" modules=\"core\"/></project>",
+            "\"app\", \"app.vcproj\", \"{22222222-2222-2222-2222-222222222222}\"\n\tProjectSection(ProjectDependencies) = postProject\n" +
+            "\t\t{33333333-3333-3333-3333-333333333333} = {33333333-3333-3333-3333-333333333333}\n")]
+        [InlineData("", "<project path=\"${root}/game/app.vcproj\"><depends path=\"${root}/game/app.vcproj\" failonmissing=\"false\"/></project>",
+            "\"app\", \"app.vcproj\", \"{22222222-2222-2222-2222-222222222222}\"\nEndProject")]
         public void LeavesOutMissingModulesWithFailOnMissingFalse(string properties, string projects, string expected)
         {
             BuildRunner r = Runner();
@@ -112,13 +117,25 @@ namespace DRASANEX.nantToVSTools.Tests
             Assert.DoesNotContain("ghost", sln);
         }
 
+        [Fact]
+        public void SccLocalPathDropsDoubledSeparators()
+        {
+            BuildRunner r = Runner();
+            r.Write("game/app.vcproj", Vcproj("22222222-2222-2222-2222-222222222222", "pc-vc-debug").Replace("SccLocalPath=\"..\"", "SccLocalPath=\"src//..//inc\""));
+            string body = "<property name=\"root\" value=\"" + r.Dir + "\"/>\n" + Properties + "<slnmaker perforce=\"true\"><project path=\"${root}/game/app.vcproj\"/></slnmaker>";
+            Assert.True(r.Run(body, null) == 0, r.Output);
+            Assert.Contains("\t\tSccLocalPath0 = inc\n", r.Read("game/game.sln").Replace("\r", ""));
+        }
+
         [Theory]
         [InlineData("<project path=\"${root}/game/app.vcproj\"/><bogus/>", "Invalid node(s) 'bogus' are found under <slnmaker>", "")]
         [InlineData("<project path=\"${root}/game/app.vcproj\"><depends path=\"${root}/nothere.vcproj\"/></project>", "is missing: ", "nothere.vcproj")]
         [InlineData("<project name=\"game\" path=\"${root}/game/app.vcproj\"/>", "Cannot specify 'path' and 'name' attributes", "")]
+        [InlineData("<project path=\"${root}/game/bad.vcproj\"/>", "", "")]
         public void FailsOnInvalidInput(string projects, string message, string file)
         {
             BuildRunner r = Runner();
+            r.Write("game/bad.vcproj", Vcproj("77777777-7777-7777-7777-777777777777", "pc-vc-debug").Replace("|Win32", ""));
             string body = "<property name=\"root\" value=\"" + r.Dir + "\"/>\n" + Properties + "<slnmaker>" + projects + "</slnmaker>";
             Assert.Equal(1, r.Run(body, null));
             Assert.Contains("BUILD FAILED", r.Output);

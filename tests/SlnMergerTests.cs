@@ -71,6 +71,26 @@ namespace DRASANEX.nantToVSTools.Tests
         }
 
         [Fact]
+        public void FolderItemsAndMissingPlatformConfigsAreWrittenOnce()
+        {
+            BuildRunner runner = new BuildRunner();
+            runner.Write(@"a/a.sln", Sln("9.00", "a", "AAAAAAAA-0000-0000-0000-000000000001", "readme.txt"));
+            runner.Write(@"e/e.sln", "Microsoft Visual Studio Solution File, Format Version 9.00\n" +
+                "Project(\"{2150E333-8FDC-42A3-9474-1A3956D46DE8}\") = \"Tools\", \"Tools\", \"{FFFFFFFF-0000-0000-0000-000000000006}\"\n" +
+                "\tProjectSection(SolutionItems) = postProject\n\t\ta.txt = a.txt\n\t\tb.txt = b.txt\n\t\treadme.txt = readme.txt\n\tEndProjectSection\nEndProject\n" +
+                "Global\n\tGlobalSection(SolutionConfigurationPlatforms) = preSolution\n\t\tpc-vc-opt|Win32 = pc-vc-opt|Win32\n" +
+                "\t\txenon-vc-debug|Xbox 360 = xenon-vc-debug|Xbox 360\n\tEndGlobalSection\n" +
+                "\tGlobalSection(ProjectConfigurationPlatforms) = postSolution\n\tEndGlobalSection\n" +
+                "\tGlobalSection(SolutionProperties) = preSolution\n\t\tHideSolutionNode = FALSE\n\tEndGlobalSection\nEndGlobal\n");
+            Directory.CreateDirectory(Path.Combine(runner.Dir, "out"));
+            Assert.True(runner.Run(MergeBody(runner, "*/*.sln"), null) == 0, runner.Output);
+
+            string sln = runner.Read("out/all.sln");
+            Assert.Equal(1, sln.Split(new string[] { "readme.txt = readme.txt" }, StringSplitOptions.None).Length - 1);
+            Assert.Equal(1, sln.Split(new string[] { "{AAAAAAAA-0000-0000-0000-000000000001}.xenon-vc-debug|Win32.ActiveCfg" }, StringSplitOptions.None).Length - 1);
+        }
+
+        [Fact]
         public void ExecuteSlnMergerTaskPutsStartupProjectFirstAndForgetsEarlierMerges()
         {
             BuildRunner runner = ThreePackages();
@@ -104,6 +124,10 @@ namespace DRASANEX.nantToVSTools.Tests
             Assert.Equal(1, runner.Run(MergeBody(runner, "*/*.sln"), null));
             Assert.Contains("can't merge different versions of solution files", runner.Output);
             Assert.Contains("BUILD FAILED" + Environment.NewLine + "Merge failed!", runner.Output);
+
+            runner.Write(@"x/x.sln", "Project\nEndProject\n");
+            Assert.Equal(1, runner.Run(MergeBody(runner, "x/*.sln"), null));
+            Assert.Contains("no solution file format version found in", runner.Output);
 
             Assert.Equal(1, runner.Run(MergeBody(runner, "none/*.sln"), null));
             Assert.Contains("Input fileset doesn't contain any files", runner.Output);

@@ -106,6 +106,10 @@ namespace DRASANEX.nantToVSTools {
 						if (pathNodes.Length == 1)
 							cleanNodes.Add(".");
 						break;
+					case "":
+						if (i == 0 || i == pathNodes.Length - 1)
+							cleanNodes.Add("");
+						break;
 					default:
 						cleanNodes.Add(pathNodes[i]);
 						break;
@@ -1007,6 +1011,8 @@ namespace DRASANEX.nantToVSTools {
                                                                         node.Attributes ["type"]);
                                                     
                                                     ProjectInfo pi1 = (ProjectInfo)ProjectInfos[csprojPath];
+                                                    if (pi1 == null)
+                                                        continue;
 
                                                     if (dependsModulesAttribute != null) {
                                                         dependsFileName = string.Empty;
@@ -1301,6 +1307,8 @@ namespace DRASANEX.nantToVSTools {
 			        	else
 			        		throw new BuildException("Cannot have two projects with the same name in a single SLN.  Projects are '" + pi.FileName + "' and '" + fileName + "'.");
 			    	}
+			    	else if (pi.FileName == fileName)
+			    		return;
 				}
 				
 				// Ensure the information for this project is not already in the hashtable
@@ -1553,6 +1561,8 @@ namespace DRASANEX.nantToVSTools {
                 Directory.CreateDirectory(mRootPath);
 
             StreamWriter slnOut = new StreamWriter(Output);
+            try
+            {
             // The sln file header differs between Visual Studio versions
             if (Version == "7.1")
             {
@@ -1880,6 +1890,13 @@ namespace DRASANEX.nantToVSTools {
             }
 
             slnOut.WriteLine("EndGlobal");
+            }
+            catch
+            {
+                slnOut.Close();
+                File.Delete(Output);
+                throw;
+            }
 
             slnOut.Close(); // end the sln writing
 	    }

@@ -117,6 +117,10 @@ public class SlnMerger : Task {
 				}
 				
 				sr.Close();
+				if (SolutionFiles[id] == null) {
+				    Console.WriteLine("Error: no solution file format version found in {0}!", item.FullPath);
+				    return false;
+				}
 				id++;
 			}
 			

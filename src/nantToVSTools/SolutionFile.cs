@@ -200,11 +200,15 @@ namespace DRASANEX.nantToVSTools
             {
                 if(other != null)
                 {
+                    ArrayList sorted = new ArrayList(this.filePath);
+                    sorted.Sort(new FilenameSorter());
                     foreach(string path in other.filePath)
                     {
-                        //Assumption: filePath list is sorted and no duplicate fileName inside the list
-                        if(this.filePath.BinarySearch(path, new FilenameSorter()) < 0)
+                        //sorted holds the fileNames of filePath in FilenameSorter order for the binary search; filePath keeps its own order
+                        int index = sorted.BinarySearch(path, new FilenameSorter());
+                        if(index < 0)
                         {
+                            sorted.Insert(~index, path);
                             this.filePath.Add(path);
                         }
                     }

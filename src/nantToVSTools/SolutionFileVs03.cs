@@ -110,12 +110,13 @@ namespace DRASANEX.nantToVSTools
         /// <param name="startupProject">The ID of the startup project</param>
         public override void WriteSolutionFile(string startupProject)
         {
-            StreamWriter sw = new StreamWriter(finalSolutionFilePath);
+            using (StreamWriter sw = new StreamWriter(finalSolutionFilePath))
+            {
+                sw.WriteLine("Microsoft Visual Studio Solution File, Format Version 8.00");
+                write(sw);
 
-            sw.WriteLine("Microsoft Visual Studio Solution File, Format Version 8.00");
-            write(sw);
-
-            sw.Close();
+                sw.Close();
+            }
         }
 
         #region Functions for parsing purpose

@@ -146,7 +146,8 @@ namespace DRASANEX.nantToVSTools {
                                 int vertical2 = rConfig.LastIndexOf('|');
                                 if (vertical2 > -1) {
                                     string newKey = leftPart + rConfig.Substring(vertical2);
-                                    if (!sortedSlnConfigListKeys.Contains(newKey)) {
+                                    if (!sortedSlnConfigListKeys.Contains(newKey) && !handledProjConfigs.Contains("{" + projGuid + "}." + newKey)) {
+                                        handledProjConfigs.Add("{" + projGuid + "}." + newKey, "");
                                         newKey = newKey.Replace("AnyCPU", "Any CPU");
                                         sw.WriteLine("\t\t{0}.{1}.ActiveCfg = {2}", "{" + projGuid + "}", newKey, newKey);
                                     }

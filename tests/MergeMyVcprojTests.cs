@@ -100,9 +100,12 @@ namespace DRASANEX.nantToVSTools.Tests
         [InlineData("", "differ/*.vcproj", "don't share the same base name")]
         [InlineData(" name=\"m\" output=\"m.vcproj\"", "differ/foo.vcproj", "only one of 'output=<filePath>', 'name=<project name>', or none")]
         [InlineData(" name=\"m\"", "differ/bad.vcproj", "Error trying to open")]
+        [InlineData(" name=\"m\"", "differ/copy.vcproj", "CopyLocal must be true or false for reference bar.vcproj")]
         public void FailsOnBadInputsOrNames(string attributes, string inputs, string error)
         {
             BuildRunner runner = new BuildRunner();
+            runner.Write("differ/copy.vcproj", Vcproj("foo", "pc-vc-debug", "Win32", "a.cpp").Replace("<References/>",
+                "<References><ProjectReference ReferencedProjectIdentifier=\"{11111111-1111-1111-1111-111111111111}\" RelativePathToProject=\"bar.vcproj\" CopyLocal=\"maybe\"/></References>"));
             runner.Write("differ/foo.vcproj", Vcproj("foo", "pc-vc-debug", "Win32", "a.cpp"));
             runner.Write("differ/bar.vcproj", Vcproj("bar", "xenon-vc-debug", "Xbox 360", "a.cpp"));
             runner.Write("differ/bad.vcproj", "not xml");

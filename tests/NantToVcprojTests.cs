@@ -82,6 +82,22 @@ namespace DRASANEX.nantToVSTools.Tests
             Assert.Equal(" -ffast-math", Attribute(doc, cc + "/@AdditionalOptions"));
         }
 
+        // Edits of the pc-vc-opt body (and a rev config) that still write the project
+        [Theory]
+        [InlineData("pc-vc-opt", "value=\"NDEBUG\"", "value=\"NDEBUG&#10;UNICODE\"", "app.vcproj", "//Configuration/@CharacterSet", "1")]
+        [InlineData("pc-vc-opt", "<optionset name=\"Program\"><option name=\"build.tasks\" value=\"cc link\"/></optionset>", "", "app.vcproj", "//File[contains(@RelativePath,'a.cpp')]//Tool/@Optimization", "1")]
+        [InlineData("pc-vc-opt", "</nanttovcproj>", "<custombuildrulesoptions><option name=\"VCFooTool\" value=\"nosuchset\"/></custombuildrulesoptions></nanttovcproj>",
+            "app.vcproj", "//Tool[@Name='VCFooTool']/@Name", null)]
+        [InlineData("rev-mw-debug", "/c&#10;/O", "-c&#10;-O", "app.vcproj.user", "//Configuration/@Name", "rev-mw-debug|Win32")]
+        public void WritesProjectForEditedBody(string config, string find, string replace, string file, string xpath, string expected)
+        {
+            BuildRunner r = new BuildRunner();
+            Assert.True(r.Run(Body(r, config, "/c&#10;/O2", "/c&#10;/O1").Replace(find, replace), Masterconfig) == 0, r.Output);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(r.Read("build/" + config + "/" + file).TrimStart('\uFEFF'));
+            Assert.Equal(expected, Attribute(doc, xpath));
+        }
+
         [Fact]
         public void UnknownSwitchFailsNamingIt()
         {
@@ -109,6 +125,14 @@ namespace DRASANEX.nantToVSTools.Tests
 
             Assert.Equal(1, r.Run(Body(r, "pc-vc-opt", "/c", "/c"), Masterconfig.Replace("\"demo\"", "\"other\"")));
             Assert.Contains("ERROR: Package 'demo-1.0' listed in masterconfig not found.", r.Output);
+        }
+
+        [Fact]
+        public void TypeOptionSetWithoutBuildTasksFails()
+        {
+            BuildRunner r = new BuildRunner();
+            Assert.Equal(1, r.Run(Body(r, "pc-vc-opt", "/c", "/c").Replace("<option name=\"build.tasks\" value=\"cc link\"/>", "<option name=\"cc.defines\" value=\"X\"/>"), Masterconfig));
+            Assert.Contains("ERROR: 'build.tasks' not defined for 'app' of type 'Program'", r.Output);
         }
     }
 }

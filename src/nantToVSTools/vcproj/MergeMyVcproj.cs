@@ -375,6 +375,8 @@ namespace DRASANEX.nantToVSTools
 				throw new BuildException("ERROR: Cannot create '" + Output + "'.  Giving up.");
 			}
 
+			try
+			{
 			writer.Formatting = Formatting.Indented;
 
 			if (VCVersion == "7.1")
@@ -532,6 +534,13 @@ namespace DRASANEX.nantToVSTools
 					// Close the main project element
 					writer.WriteEndElement();
 				}
+			}
+			}
+			catch
+			{
+				writer.Close();
+				File.Delete(Output);
+				throw;
 			}
 
 			writer.Close();

@@ -1282,6 +1282,7 @@ namespace DRASANEX.nantToVSTools
                     tlb.GetLibAttr(out libAttrPtr);
                     System.Runtime.InteropServices.ComTypes.TYPELIBATTR libAttr = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)System.Runtime.InteropServices.Marshal.PtrToStructure(
                         libAttrPtr, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
+                    tlb.ReleaseTLibAttr(libAttrPtr);
 
                     writer.WriteStartElement("ActiveXReference");
                     writer.WriteAttributeString("ControlGUID", "{" + refId.ToString() + "}");
@@ -1412,7 +1413,7 @@ namespace DRASANEX.nantToVSTools
             //Check whether the build type's options have either /clr or /clr:pure or /clr:safe
             bool FileHasCLROption = false;
             OptionSet sourceOptions = Project.NamedOptionSets[Type];
-            if (sourceOptions.Options.Contains("cc.options"))
+            if (sourceOptions != null && sourceOptions.Options.Contains("cc.options"))
             {
                 string sourceCCOptions = sourceOptions.Options["cc.options"];
                 Regex IsCLRInSource = new Regex(@"[-/]clr:?", RegexOptions.IgnoreCase);
@@ -2311,6 +2312,10 @@ namespace DRASANEX.nantToVSTools
             {
                 configPlatform = "ps2";
             }
+            else if (config.StartsWith("rev") || config.StartsWith("wii"))
+            {
+                configPlatform = "rev";
+            }
 
             string platformName;
             switch (configPlatform)
@@ -2418,6 +2423,7 @@ namespace DRASANEX.nantToVSTools
 
         protected void WriteUserFile(string vcprojPath)
         {
+            XmlWriter vcprojUserWriter = null;
             try
             {
                 if (WorkingDirectory != System.String.Empty ||
@@ -2432,8 +2438,6 @@ namespace DRASANEX.nantToVSTools
                     xmlSettings.IndentChars = new string(' ', 2);
                     xmlSettings.NewLineOnAttributes = true;
                     xmlSettings.CloseOutput = true;
-
-                    XmlWriter vcprojUserWriter = null;
 
                     vcprojUserWriter = XmlWriter.Create(vcprojUserPath, xmlSettings);
 
@@ -2576,6 +2580,11 @@ namespace DRASANEX.nantToVSTools
             catch (System.Exception ex)
             {
                 throw new BuildException("Failed generating user file for '" + vcprojPath + "'!\n" + ex);
+            }
+            finally
+            {
+                if (vcprojUserWriter != null)
+                    vcprojUserWriter.Close();
             }
         }
             #endregion
@@ -2751,7 +2760,7 @@ namespace DRASANEX.nantToVSTools
             if (_outputbinary == string.Empty)
             {
                 OptionSet typeOptions = Project.NamedOptionSets[Type];
-                if (typeOptions != null)
+                if (typeOptions != null && typeOptions.Options["build.tasks"] != null)
                 {
                     string typeBuildTasks = typeOptions.Options["build.tasks"];
                     if (typeBuildTasks.IndexOf("link") != -1)
@@ -2999,7 +3008,7 @@ namespace DRASANEX.nantToVSTools
             string characterSet = "2";
             if (!string.IsNullOrEmpty(Defines))
             {
-                Match unicodeMatch = Regex.Match(Defines, @"([\s]+UNICODE[\s]+)|([\s]+_UNICODE[\s]+)");
+                Match unicodeMatch = Regex.Match(Defines, @"(^|\s)_?UNICODE(\s|$)");
                 if (unicodeMatch.Success)
                 {
                     characterSet = "1";
@@ -3121,7 +3130,7 @@ namespace DRASANEX.nantToVSTools
                 string ruleToolName = (string)ruleEntry.Key;
                 string ruleOptionSetName = (string)ruleEntry.Value;
                 OptionSet ruleOptions = Project.NamedOptionSets[ruleOptionSetName];
-                if (ruleOptionSetName != null)
+                if (ruleOptions != null)
                 {
                     writer.WriteStartElement("Tool");
                     writer.WriteAttributeString("Name", ruleToolName);
